@@ -1,0 +1,10 @@
+namespace ParseModifier
+{
+    /// <summary>
+    /// Holds only a descriptive constant and has no behavior.
+    /// </summary>
+    internal static class ArchiveV0ParseModifierBoundary5
+    {
+        public const string Purpose = "Default repair/write-back boundary";
+    }
+}
