@@ -1,0 +1,9 @@
+namespace PrivaZa
+{
+    public enum GameFamily
+    {
+        Unknown = 0,
+        Legacy = 1,
+        Enhanced = 2,
+    }
+}

@@ -1,0 +1,8 @@
+namespace PrivaZa
+{
+    public enum MergeMode
+    {
+        Replace = 0,
+        MergeByIdentityKey = 1,
+    }
+}

@@ -1,0 +1,8 @@
+namespace PrivaZa
+{
+    public enum PrimaryWriteBackMode
+    {
+        None = 0,
+        WriteMergedResult = 1,
+    }
+}
