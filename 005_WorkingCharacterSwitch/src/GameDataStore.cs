@@ -563,7 +563,7 @@ namespace WorkingCharacterSwitch
         {
             return profile != null &&
                    profile.Manifest != null &&
-                   profile.Manifest.StartupPositioningMode == StartupPositioningMode.ExplicitCoordinatesWithLastKnown &&
+                   profile.Manifest.StartupPositioningMode == StartupPositioningMode.LastKnownPosition &&
                    profile.Progress != null &&
                    profile.Progress.HasLastKnownPosition;
         }

@@ -15,6 +15,7 @@ namespace WorkingCharacterSwitch
         private readonly ModKernel _kernel;
         private readonly GameDataStore _data;
         private readonly WeaponStorageRuntime _weaponStorage;
+        private readonly WorkingCompanionOperations.ICompanionOperationsRuntime _companion;
         private readonly CharacterStatusMonitor _statusMonitor;
         /// <summary>
         /// Last model hash seen per profile slot. A change of model re-enables the voice check
@@ -28,11 +29,12 @@ namespace WorkingCharacterSwitch
         /// </summary>
         private readonly Dictionary<string, LastObservedIdentity> _lastObservedByKey = new Dictionary<string, LastObservedIdentity>(System.StringComparer.OrdinalIgnoreCase);
 
-        public IdentityRuntimeMonitor(ModKernel kernel, GameDataStore data, WeaponStorageRuntime weaponStorage)
+        public IdentityRuntimeMonitor(ModKernel kernel, GameDataStore data, WeaponStorageRuntime weaponStorage, WorkingCompanionOperations.ICompanionOperationsRuntime companion)
         {
             _kernel = kernel;
             _data = data;
             _weaponStorage = weaponStorage;
+            _companion = companion;
             _statusMonitor = new CharacterStatusMonitor(kernel == null ? 100 : kernel.DeadHealthThreshold);
         }
 
@@ -117,6 +119,7 @@ namespace WorkingCharacterSwitch
                     // snapshot are saved instead of live values.
                     _data.SaveCachedProfileProgress(item.Slot, "PedDeleted");
                     _weaponStorage.SnapshotProfileSlotFromLastAlive(item.Slot, "PedDeleted");
+                    _companion.OnPedDeleted(item.Slot, item.PedHandle);
                 }
                 _kernel.NotifyRaw(displayName + " deleted.");
                 _kernel.Debug.Info("Detected external deleted ped. key=" + pair.Key + ", slot=" + item.Slot + ", handle=" + item.PedHandle + ".");
@@ -175,6 +178,7 @@ namespace WorkingCharacterSwitch
             {
                 _data.SaveCachedProfileProgress(snapshot.Slot, "PedDeleted");
                 _weaponStorage.SnapshotProfileSlotFromLastAlive(snapshot.Slot, "PedDeleted");
+                _companion.OnPedDeleted(snapshot.Slot, snapshot.PedHandle);
             }
 
             string displayName = string.IsNullOrWhiteSpace(snapshot.DisplayName) ? "Character" : snapshot.DisplayName;

@@ -60,7 +60,7 @@ namespace WorkingCharacterSwitch
         public override WorkingCharacterSwitchConfigDocument Normalize(WorkingCharacterSwitchConfigDocument config)
         {
             WorkingCharacterSwitchConfigDocument normalized = config ?? CreateDefault();
-            ConfigDocumentHeader.Ensure(normalized, PrimaryDataType, ConfigDataMethod.PrimaryConfig, 1);
+            ConfigDocumentHeader.Ensure(normalized, PrimaryDataType, ConfigDataMethod.Replace, 1);
             if (string.IsNullOrWhiteSpace(normalized.SwapModifierKey))
             {
                 normalized.SwapModifierKey = "T";

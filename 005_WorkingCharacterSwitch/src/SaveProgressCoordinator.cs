@@ -50,6 +50,7 @@ namespace WorkingCharacterSwitch
                         continue;
                     }
 
+                    _data.SaveCachedProfileProgress(slot, "SaveGameChanged");
                     _data.ProfileStore.ApplySaveGameChange(profile, change, "SaveGameChanged.BatchAllProfiles");
                     profileCount++;
                 }

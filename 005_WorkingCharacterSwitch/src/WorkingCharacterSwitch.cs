@@ -27,6 +27,8 @@ namespace WorkingCharacterSwitch
             _kernel = new ModKernel(scriptsDir);
             _data = new GameDataStore(_kernel);
             _companion = new WorkingCompanionOperations.CompanionOperationsRuntime(scriptsDir);
+            for (int slot = IdentitySlots.FirstProfile; slot <= IdentitySlots.LastProfile; slot++)
+                _companion.OnProfileLoaded(slot, _data.GetProfileDisplayName(slot));
             _world = new WorldRuntimeServices(_kernel, _data);
             _weaponStorage = new WeaponStorageRuntime(_kernel, _data);
             _switchHost = new SwitchRuntimeHost(_kernel, _data, _companion, _weaponStorage);
@@ -38,7 +40,7 @@ namespace WorkingCharacterSwitch
                     _kernel.DebugConfig.Level));
             _input = new InputRouter(_kernel);
             _saveProgress = new SaveProgressCoordinator(_kernel, _data, _weaponStorage);
-            _identityMonitor = new IdentityRuntimeMonitor(_kernel, _data, _weaponStorage);
+            _identityMonitor = new IdentityRuntimeMonitor(_kernel, _data, _weaponStorage, _companion);
 
             Interval = 0;
             Tick += OnTick;
@@ -139,9 +141,10 @@ namespace WorkingCharacterSwitch
 
                 if (actuallyInVehicle)
                 {
-                    // Slot 0 is the origin character; slots that are neither 0 nor a profile slot
-                    // skip preparation and go straight to the companion call.
-                    if (vehicleTeleportSlot == 0)
+                    // Slot 0 is the origin character, readied only while it is not the player (else
+                    // a second copy would spawn); slots that are neither 0 nor a profile slot skip
+                    // preparation and go straight to the companion call.
+                    if (vehicleTeleportSlot == 0 && !_switchScene.LiveIdentityIsOrigin)
                         _data.EnsureOriginReady(livePlayer, false);
                     else if (IdentitySlots.IsProfile(vehicleTeleportSlot))
                     {
@@ -165,17 +168,20 @@ namespace WorkingCharacterSwitch
                     // moved next to the player by distance teleport and the user sees why.
                     if (vehicleResult != null
                         && (vehicleResult.ShouldFallbackToDistance
-                            || vehicleResult.Outcome == WorkingCompanionOperations.CompanionVehicleTeleportOutcome.RespawnedNearby))
+                            || vehicleResult.Outcome == WorkingCompanionOperations.CompanionVehicleTeleportOutcome.ActorMissing))
                     {
                         // The requested slot is resolved against the active slot, so asking for
                         // the character currently being played maps to another target rather than
                         // teleporting the player to itself.
+                        // The teleport itself does not notify: the notification throttle would
+                        // drop the fallback message below.
                         int fallbackSlot = IdentitySlots.ResolveTeleportTarget(activeSlot, vehicleTeleportSlot);
                         bool fallbackOk = _data.TryTeleportIdentityToActivePlayer(
                             fallbackSlot,
                             livePlayer,
                             _switchScene.LiveIdentityIsOrigin,
-                            activeSlot);
+                            activeSlot,
+                            false);
 
                         _kernel.Debug.Info("Vehicle teleport fallback result="
                             + vehicleResult.Outcome
@@ -183,11 +189,11 @@ namespace WorkingCharacterSwitch
                             + ", resolved=" + fallbackSlot
                             + ", ok=" + fallbackOk + ".");
                         string fallbackReason =
-                            vehicleResult.Outcome == WorkingCompanionOperations.CompanionVehicleTeleportOutcome.NoOpenSeat
+                            vehicleResult.Outcome == WorkingCompanionOperations.CompanionVehicleTeleportOutcome.NoSeat
                                 ? "active vehicle has no free seat."
-                                : vehicleResult.Outcome == WorkingCompanionOperations.CompanionVehicleTeleportOutcome.VehicleMissing
+                                : vehicleResult.Outcome == WorkingCompanionOperations.CompanionVehicleTeleportOutcome.NoPlayerVehicle
                                     ? "vehicle position preserved."
-                                    : vehicleResult.Outcome == WorkingCompanionOperations.CompanionVehicleTeleportOutcome.RespawnedNearby
+                                    : vehicleResult.Outcome == WorkingCompanionOperations.CompanionVehicleTeleportOutcome.ActorMissing
                                         ? "respawned/nearby fallback."
                                         : "nearby fallback.";
                         _kernel.NotifyRaw(fallbackOk
@@ -213,11 +219,13 @@ namespace WorkingCharacterSwitch
                         + fallbackSlot
                         + ".");
 
+                    // Not notified here, so the throttle keeps the message below.
                     bool fallbackOk = _data.TryTeleportIdentityToActivePlayer(
                         fallbackSlot,
                         livePlayer,
                         _switchScene.LiveIdentityIsOrigin,
-                        activeSlot);
+                        activeSlot,
+                        false);
 
                     _kernel.Debug.Info("On-foot vehicle teleport fallback TryTeleportIdentityToActivePlayer(slot="
                         + fallbackSlot
@@ -235,8 +243,9 @@ namespace WorkingCharacterSwitch
             string regroupSource;
             if (_input.TryConsumeForcedRegroupTargetSlot(out regroupSlot, out regroupSource))
             {
-                // Only the origin needs readying here; profile slots are passed as they are.
-                if (regroupSlot == 0)
+                // Only the origin needs readying here, and only while it is not the player (else a
+                // second copy would spawn); profile slots are passed as they are.
+                if (regroupSlot == 0 && !_switchScene.LiveIdentityIsOrigin)
                     _data.EnsureOriginReady(livePlayer, false);
 
                 var regroupContext = CompanionRuntimeSnapshotBuilder.Build(
@@ -506,8 +515,8 @@ namespace WorkingCharacterSwitch
                 PlayerPedHandle = NativeBridge.IsValid(livePlayer) ? livePlayer.Handle : 0,
                 OriginPedHandle = NativeBridge.IsValid(data?.GetOriginPed(livePlayer, liveIsOrigin)) ? data.GetOriginPed(livePlayer, liveIsOrigin).Handle : 0,
                 ActorKind = liveIsOrigin
-                    ? WorkingCompanionOperations.CompanionActorKind.Origin
-                    : WorkingCompanionOperations.CompanionActorKind.Profile,
+                    ? WorkingCompanionOperations.CompanionActorKind.OriginNpc
+                    : WorkingCompanionOperations.CompanionActorKind.ProfileNpc,
                 SubjectPedHandle = NativeBridge.IsValid(livePlayer) ? livePlayer.Handle : 0,
                 Reason = reason ?? string.Empty,
                 WantedLevel = ResolveWantedLevel(),
@@ -543,7 +552,7 @@ namespace WorkingCharacterSwitch
                 ctx.Actors[idx] = new WorkingCompanionOperations.CompanionActorSnapshot
                 {
                     Slot = slot,
-                    Kind = WorkingCompanionOperations.CompanionActorKind.Profile,
+                    Kind = WorkingCompanionOperations.CompanionActorKind.ProfileNpc,
                     PedHandle = pedHandle,
                     VehicleHandle = vehicleHandle,
                     SeatIndex = seatIndex,

@@ -1315,6 +1315,21 @@ namespace WorkingCompanionOperations
             }
         }
 
+        /// <summary>
+        /// Returns 0 for a zero handle or a failed call, so the seat scans find no passenger seat.
+        /// </summary>
+        public static int GetVehicleMaxPassengers(int vehicle)
+        {
+            try
+            {
+                return vehicle == 0 ? 0 : UnifiedNative.Call<int>(Unified64.GET_VEHICLE_MAX_NUMBER_OF_PASSENGERS, vehicle);
+            }
+            catch
+            {
+                return 0;
+            }
+        }
+
         public static bool IsPedInCombatWithTarget(int ped, int target)
         {
             try
@@ -1336,6 +1351,38 @@ namespace WorkingCompanionOperations
             catch
             {
                 return false;
+            }
+        }
+
+        /// <summary>
+        /// Ammo of the ped's selected weapon, read through the host's weapon collection since the
+        /// native set has no ammo natives. Returns -1 for a zero handle, no ped or a failed read.
+        /// </summary>
+        public static int GetCurrentWeaponAmmo(int ped)
+        {
+            try
+            {
+                Ped existing = ped == 0 ? null : Entity.FromHandle(ped) as Ped;
+                return existing == null ? -1 : existing.Weapons.Current.Ammo;
+            }
+            catch
+            {
+                return -1;
+            }
+        }
+
+        public static void SetCurrentWeaponAmmo(int ped, int ammo)
+        {
+            try
+            {
+                Ped existing = ped == 0 ? null : Entity.FromHandle(ped) as Ped;
+                if (existing != null)
+                {
+                    existing.Weapons.Current.Ammo = ammo;
+                }
+            }
+            catch
+            {
             }
         }
 

@@ -21,7 +21,6 @@ namespace WorkingCompanionOperations
         private readonly ThreatScanner _threatScanner = new ThreatScanner();
         private readonly AssaultCoordinator _assault = new AssaultCoordinator();
         private readonly SupportCoordinator _support = new SupportCoordinator();
-        private readonly RegroupCoordinator _regroup = new RegroupCoordinator();
         private readonly ForcedRegroupCoordinator _forcedRegroup = new ForcedRegroupCoordinator();
         private readonly NpcDriverCoordinator _driver = new NpcDriverCoordinator();
         private readonly SyntheticDriverService _syntheticDrivers = new SyntheticDriverService();
@@ -71,7 +70,7 @@ namespace WorkingCompanionOperations
         public bool ToggleBodyguardMode(int slot, CompanionOperationContext context)
         {
             bool enabled = _state.ToggleBodyguard(slot);
-            CompanionRoleState role = enabled ? CompanionRoleState.BodyguardFriend : CompanionRoleState.StandbyNeutral;
+            CompanionRoleState role = enabled ? CompanionRoleState.BodyguardFriend : CompanionRoleState.Neutral;
             ApplySlotRelationship(slot, context, role);
             if (context != null)
             {
@@ -326,7 +325,7 @@ namespace WorkingCompanionOperations
                 // The relationship is reapplied every tick so the group matches the flag after
                 // pedestrians respawn or groups are reset.
                 bool bodyguardEnabled = _state.IsBodyguardEnabled(slot);
-                ApplySlotRelationship(slot, context, bodyguardEnabled ? CompanionRoleState.BodyguardFriend : CompanionRoleState.StandbyNeutral);
+                ApplySlotRelationship(slot, context, bodyguardEnabled ? CompanionRoleState.BodyguardFriend : CompanionRoleState.Neutral);
 
                 // Recovery gate runs before Forced Regroup so a recovering actor
                 // can pick up an engagement in the same tick.
@@ -707,6 +706,15 @@ namespace WorkingCompanionOperations
                 DisplayName = "origin"
             };
 
+            // A heli pilot is set down first, as in Tick.
+            VehicleSeatMode originMode = VehicleSeatModeResolver.Resolve(origin, _vehicleWeapons);
+            if (originMode.IsPilotSeat
+                && (originMode.PlatformKind == VehicleCombatPlatformKind.Helicopter || originMode.PlatformKind == VehicleCombatPlatformKind.VtolCandidate)
+                && _heliPilot.TickRecallOrSetdown(origin, context, forcedRegroupTarget, null, _state, _diagnostics))
+            {
+                return;
+            }
+
             _forcedRegroup.Tick(origin, context, forcedRegroupTarget, _state, _diagnostics);
         }
 
@@ -810,7 +818,7 @@ namespace WorkingCompanionOperations
 
             for (int slot = 1; slot <= 8; slot++)
             {
-                ApplySlotRelationship(slot, context, _state.IsBodyguardEnabled(slot) ? CompanionRoleState.BodyguardFriend : CompanionRoleState.StandbyNeutral);
+                ApplySlotRelationship(slot, context, _state.IsBodyguardEnabled(slot) ? CompanionRoleState.BodyguardFriend : CompanionRoleState.Neutral);
             }
         }
 

@@ -437,16 +437,11 @@ namespace WorkingCompanionOperations
                 platform == VehicleCombatPlatformKind.VtolCandidate;
 
             // Aircraft higher above the target's ground than their safe exit altitude must come
-            // closer first. Helicopters and VTOL candidates also count as needing approach below
-            // 90 m, so with the 20 m exit altitude they are never released by altitude alone; only
-            // a non-airborne platform or the horizontal check can end the approach. Example: a
-            // helicopter at altitudeDelta 50 is under 90, so it keeps approaching.
+            // closer first. Example: a helicopter at altitudeDelta 50 is above its 20 m exit
+            // altitude, so it keeps approaching; landed within 34 m of the target, it exits.
             var requiresCloserApproach =
-                (airborne &&
-                 altitudeDelta > ResolveSafeAircraftExitAltitude(platform)) ||
-                ((platform == VehicleCombatPlatformKind.Helicopter ||
-                  platform == VehicleCombatPlatformKind.VtolCandidate) &&
-                 altitudeDelta < 90.0f);
+                airborne &&
+                altitudeDelta > ResolveSafeAircraftExitAltitude(platform);
 
             if (horizontalDistance > safeExitDistance ||
                 requiresCloserApproach)
@@ -532,9 +527,9 @@ namespace WorkingCompanionOperations
             if (platform == VehicleCombatPlatformKind.Helicopter ||
                 platform == VehicleCombatPlatformKind.VtolCandidate)
             {
-                // The heli approach holds 90 m above the target's ground. This matches the 90 m
-                // bound in requiresCloserApproach, so a heli flown by this task stays in the
-                // approach branch until the horizontal check or the platform decides otherwise.
+                // The heli approach holds 90 m above the target's ground, above the 20 m exit
+                // altitude, so a heli flown by this task stays in the approach branch until
+                // HeliPilotModeCoordinator.TickRecallOrSetdown sets it down.
                 var heliApproachZ =
                     ResolveGroundZForManualApproach(targetPosition) + 90.0f;
 

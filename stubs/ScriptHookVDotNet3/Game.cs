@@ -1,4 +1,4 @@
-// Stand-in for the game's script host API (GTA): the game's version and string hashing.
+// Stand-in for the game's script host API (GTA): the player, the game's version and string hashing.
 using System;
 using System.Text;
 
@@ -6,6 +6,8 @@ namespace GTA
 {
     public static class Game
     {
+        public static Player Player { get; } = new Player(HostWorld.PlayerHandle);
+
         /// <summary>A Legacy build that GameBuildCatalog lists.</summary>
         public static Version FileVersion { get; set; } = new Version(1, 0, 3095, 0);
     }
