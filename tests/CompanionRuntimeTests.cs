@@ -42,7 +42,7 @@ namespace WorkingCharacterSwitch.Tests
             _runtime.Tick(Context(bodyguard, standby));
 
             Assert.Equal(hostile, HostWorld.Get(bodyguard).CombatTarget);
-            Assert.StartsWith("TASK_COMBAT_PED", HostWorld.Get(bodyguard).Task);
+            Assert.StartsWith("TASK_COMBAT_PED " + hostile + " ", HostWorld.Get(bodyguard).Task);
             Assert.Equal(0, HostWorld.Get(standby).CombatTarget);
         }
 
@@ -65,8 +65,7 @@ namespace WorkingCharacterSwitch.Tests
 
             Assert.True(_runtime.ForceRegroupToSlot(1, Context(companion)));
             _runtime.Tick(Context(companion));
-            Assert.StartsWith("TASK_GOTO_ENTITY", HostWorld.Get(companion).Task);
-            Assert.Contains(_player.ToString(), HostWorld.Get(companion).Task);
+            Assert.StartsWith("TASK_GOTO_ENTITY " + _player + " ", HostWorld.Get(companion).Task);
 
             // Arrived within 5 m: the command completes, and a later walk-off is not chased.
             HostWorld.Get(companion).Position = new Vector3(2f, 0f, 0f);

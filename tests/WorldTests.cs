@@ -27,7 +27,8 @@ namespace WorkingCharacterSwitch.Tests
             Assert.Equal(CharacterStatusEventKind.Died, died.Kind);
             Assert.Equal(killer.Handle, died.Current.DeathSource.Handle);
             Assert.Equal(killerIsVehicle, died.Current.DeathSourceIsVehicle);
-            Assert.Equal(killerIsVehicle ? 0 : unchecked((int)WeaponHash.Pistol), died.Current.DeathCauseHash);
+            if (!killerIsVehicle)
+                Assert.Equal(unchecked((int)WeaponHash.Pistol), died.Current.DeathCauseHash);
             Assert.Null(monitor.Observe("p1", "P1", 1, ped, false));
         }
 

@@ -1,6 +1,5 @@
 // Stand-in for the game's script host API (GTA): entities, the player, models and the world's spawn and search
 // calls. Each wrapper reads and changes the in-memory world (HostWorld) through its handle.
-using System;
 using System.Linq;
 using GTA.Math;
 
