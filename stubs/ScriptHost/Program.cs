@@ -118,11 +118,12 @@ namespace ScriptHost
             }
         }
 
-        // One frame: the world moves on, then each script ticks.
+        // One frame of about 16 ms, as in the game: the world moves on, then each script ticks.
         private static void Tick(int frames)
         {
             for (int i = 0; i < frames; i++)
             {
+                System.Threading.Thread.Sleep(16);
                 HostWorld.Step();
                 Each(s => s.RaiseTick());
             }
