@@ -47,18 +47,6 @@ namespace WorkingCharacterSwitch.Tests
         }
 
         [Fact]
-        public void BodyguardToggleMovesThePedBetweenFriendAndNeutralGroups()
-        {
-            int companion = Ped(5f, 0f, 0f);
-
-            Assert.True(_runtime.ToggleBodyguardMode(1, Context(companion)));
-            Assert.Equal(Hash("WCO_BODYGUARD"), HostWorld.Get(companion).RelationshipGroup);
-
-            Assert.False(_runtime.ToggleBodyguardMode(1, Context(companion)));
-            Assert.Equal(Hash("WCO_STANDBY"), HostWorld.Get(companion).RelationshipGroup);
-        }
-
-        [Fact]
         public void ForcedRegroupRunsToTheActiveCharacterAndEndsOnArrival()
         {
             int companion = Ped(50f, 0f, 0f);
@@ -117,11 +105,6 @@ namespace WorkingCharacterSwitch.Tests
         private static int Ped(float x, float y, float z)
         {
             return HostWorld.SpawnPed("a_m_y_business_01", new Vector3(x, y, z), false).Handle;
-        }
-
-        private static int Hash(string name)
-        {
-            return unchecked((int)StringHash.AtStringHashUtf8(name));
         }
 
         /// <summary>

@@ -233,8 +233,11 @@ namespace WorkingCharacterSwitch.Tests
         public void NewSaveGameFileIsWrittenIntoEachProgress()
         {
             string profiles = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Rockstar Games", "GTA V", "Profiles");
-            bool created = !Directory.Exists(profiles);
             string own = Path.Combine(profiles, "wcs-test-" + Guid.NewGuid().ToString("N"));
+            // The highest folder this test makes is removed afterwards.
+            string made = own;
+            while (!Directory.Exists(Path.GetDirectoryName(made)))
+                made = Path.GetDirectoryName(made);
             Directory.CreateDirectory(own);
             try
             {
@@ -252,7 +255,7 @@ namespace WorkingCharacterSwitch.Tests
             }
             finally
             {
-                Directory.Delete(created ? Path.GetDirectoryName(Path.GetDirectoryName(profiles)) : own, true);
+                Directory.Delete(made, true);
             }
         }
 
