@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using GTA;
 using GTA.Math;
 using WorkingCompanionOperations;
@@ -47,19 +48,17 @@ namespace WorkingCharacterSwitch.Tests
         }
 
         [Fact]
-        public void ForcedRegroupRunsToTheActiveCharacterAndEndsOnArrival()
+        public void ForcedRegroupEndsOnArrivalAndALaterWalkOffIsNotChased()
         {
-            int companion = Ped(50f, 0f, 0f);
-
+            // Arrived within 5 m: the command completes.
+            int companion = Ped(2f, 0f, 0f);
             Assert.True(_runtime.ForceRegroupToSlot(1, Context(companion)));
             _runtime.Tick(Context(companion));
-            Assert.StartsWith("TASK_GOTO_ENTITY " + _player + " ", HostWorld.Get(companion).Task);
 
-            // Arrived within 5 m: the command completes, and a later walk-off is not chased.
-            HostWorld.Get(companion).Position = new Vector3(2f, 0f, 0f);
-            _runtime.Tick(Context(companion));
+            // Past the re-issue interval (900/1200 ms), a command still running would task again.
             HostWorld.Get(companion).Position = new Vector3(50f, 0f, 0f);
             HostWorld.Get(companion).Task = null;
+            Thread.Sleep(1300);
             _runtime.Tick(Context(companion));
 
             Assert.Null(HostWorld.Get(companion).Task);

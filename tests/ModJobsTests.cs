@@ -44,6 +44,7 @@ namespace WorkingCharacterSwitch.Tests
                 _script.RaiseAborted();
             Console.SetOut(_console);
             Directory.SetCurrentDirectory(_cwd);
+            try { Directory.Delete(_folder, true); } catch { }
         }
 
         private void Start()
@@ -88,6 +89,7 @@ namespace WorkingCharacterSwitch.Tests
         [Fact]
         public void StartWritesConfigProfilesAndVehicleWeaponsFiles()
         {
+            File.Delete(ConfigPath);
             Start();
 
             Assert.Contains("[feed] WorkingCharacterSwitch ready", _out.ToString());
@@ -244,14 +246,16 @@ namespace WorkingCharacterSwitch.Tests
                 Start();
                 string save = Path.Combine(own, "SGTA50003");
                 File.WriteAllText(save, "save");
-                for (int i = 0; i < 50 && !File.ReadAllText(ProfileFile(8, "progress.json")).Contains("SGTA50003"); i++)
+                // progress.json stores the path JSON-escaped.
+                string stored = save.Replace("/", "\\/");
+                for (int i = 0; i < 50 && !File.ReadAllText(ProfileFile(8, "progress.json")).Contains(stored); i++)
                 {
                     Thread.Sleep(100);
                     Tick(1);
                 }
 
                 for (int slot = 1; slot <= 8; slot++)
-                    Assert.Contains("SGTA50003", File.ReadAllText(ProfileFile(slot, "progress.json")));
+                    Assert.Contains(stored, File.ReadAllText(ProfileFile(slot, "progress.json")));
             }
             finally
             {

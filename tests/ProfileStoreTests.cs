@@ -6,14 +6,20 @@ using Xunit;
 
 namespace WorkingCharacterSwitch.Tests
 {
-    public class ProfileStoreTests
+    public class ProfileStoreTests : IDisposable
     {
-        private static CharacterProfileStore NewStore(out string root, out string quarantine)
+        private readonly string _top = Path.Combine(Path.GetTempPath(), "wcs-profiles-" + Guid.NewGuid().ToString("N"));
+
+        public void Dispose()
         {
-            string top = Path.Combine(Path.GetTempPath(), "wcs-profiles-" + Guid.NewGuid().ToString("N"));
-            root = Path.Combine(top, "CharacterProfile");
-            quarantine = Path.Combine(top, "Quarantine");
-            return new CharacterProfileStore(root, quarantine, Path.Combine(top, "CharacterProfile.log"));
+            try { Directory.Delete(_top, true); } catch { }
+        }
+
+        private CharacterProfileStore NewStore(out string root, out string quarantine)
+        {
+            root = Path.Combine(_top, "CharacterProfile");
+            quarantine = Path.Combine(_top, "Quarantine");
+            return new CharacterProfileStore(root, quarantine, Path.Combine(_top, "CharacterProfile.log"));
         }
 
         [Fact]
