@@ -83,6 +83,38 @@ namespace WorkingCharacterSwitch.Tests
         }
 
         [Fact]
+        public void RecalledDriverOnARaisedRoadAboveTheTargetLeavesTheCar()
+        {
+            // 10 m across but 40 m up: inside the car's 18 m exit radius, which is horizontal.
+            int driver = Ped(10f, 0f, 41f);
+            int car = HostWorld.SpawnVehicle("baller", new Vector3(10f, 0f, 41f), 0, 3).Handle;
+            Assert.True(HostWorld.Seat(driver, car, -1));
+
+            _runtime.ForceRegroupToSlot(1, Context(driver));
+            _runtime.Tick(Context(driver));
+
+            Assert.Contains("LEAVE", HostWorld.Get(driver).Task);
+        }
+
+        [Fact]
+        public void ChatStyleNoticeIsShownInTheFeed()
+        {
+            TextWriter console = Console.Out;
+            StringWriter output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                CompanionNativeBridge.NotifyChatStyle("Lamar", "Regroup", "On my way.");
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+
+            Assert.Contains("[feed] Lamar - Regroup: On my way.", output.ToString());
+        }
+
+        [Fact]
         public void VehicleTeleportSeatsTheCompanionAndFallsBackWhenTheVehicleIsFull()
         {
             int first = Ped(30f, 0f, 0f);

@@ -33,6 +33,20 @@ namespace WorkingCharacterSwitch.Tests
             Assert.Contains("not declared", ex.Message);
         }
 
+        private enum Seat { Driver = -1 }
+
+        [Fact]
+        public void NegativeEnumArgumentReachesTheNativeSignExtended()
+        {
+            int ped = HostWorld.Reset(new GTA.Math.Vector3(0f, 0f, 1f)).Handle;
+            int car = HostWorld.SpawnVehicle("baller", new GTA.Math.Vector3(2f, 0f, 0f)).Handle;
+
+            UnifiedNative.Call(Unified64.SET_PED_INTO_VEHICLE, ped, car, Seat.Driver);
+
+            Assert.Equal(-1, HostWorld.Get(ped).Seat);
+            Assert.Equal(car, HostWorld.Get(ped).Vehicle);
+        }
+
         [Theory]
         [InlineData(1, 9999, "is outside")]
         [InlineData(2, 2000, "is outside")]

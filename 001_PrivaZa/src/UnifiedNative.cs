@@ -228,9 +228,11 @@ namespace PrivaZa
             if (value is double doubleValue)
                 return (InputArgument)doubleValue;
 
-            // Convert.ToUInt64 throws for enums with negative values.
+            // Enums backed by a signed type are sign-extended like the signed integers above.
             if (value is Enum enumValue)
-                return new InputArgument(Convert.ToUInt64(enumValue));
+                return enumValue.GetTypeCode() == TypeCode.UInt64
+                    ? new InputArgument(Convert.ToUInt64(enumValue))
+                    : new InputArgument(unchecked((ulong)Convert.ToInt64(enumValue)));
 
             if (value is string stringValue)
                 return (InputArgument)stringValue;

@@ -79,8 +79,12 @@ namespace CharacterProfile
         private void Write(string level, string message)
         {
             WriteTo(_path, level, message);
-            // Every message goes to both files; a blank bootstrap path is skipped inside WriteTo.
-            WriteTo(_bootstrapPath, level, message);
+            // Every message goes to both files; a blank bootstrap path is skipped inside WriteTo,
+            // and one equal to the main path is written once.
+            if (!string.Equals(_bootstrapPath, _path, StringComparison.OrdinalIgnoreCase))
+            {
+                WriteTo(_bootstrapPath, level, message);
+            }
         }
 
         private static void ResetSessionFile(string path)

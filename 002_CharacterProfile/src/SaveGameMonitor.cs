@@ -111,16 +111,19 @@ namespace CharacterProfile
                 var lastWrite = info.LastWriteTimeUtc;
                 var size = info.Exists ? info.Length : 0L;
                 Tuple<DateTime, long> seen;
-                // Repeated watcher events with the same write time and size are dropped; only a
-                // real change is queued.
-                if (_lastSeen.TryGetValue(path, out seen) && seen.Item1 == lastWrite && seen.Item2 == size)
+                // Watcher threads and Start share _lastSeen under its lock. Repeated watcher
+                // events with the same write time and size are dropped; only a real change is
+                // queued.
+                lock (_lastSeen)
                 {
-                    return;
+                    if (_lastSeen.TryGetValue(path, out seen) && seen.Item1 == lastWrite && seen.Item2 == size)
+                    {
+                        return;
+                    }
+
+                    _lastSeen[path] = Tuple.Create(lastWrite, size);
                 }
 
-                // _lastSeen is not locked and is touched from watcher threads as well as from
-                // Start.
-                _lastSeen[path] = Tuple.Create(lastWrite, size);
                 lock (_pending)
                 {
                     _pending.Enqueue(new SaveGameChange

@@ -84,9 +84,9 @@ namespace CharacterSwitchCore
                 // counts as origin.
                 if (_playerPedApplied || !string.IsNullOrEmpty(_activeExternalKey))
                 {
-                    // Returning from an external target to its origin also reports false here,
-                    // because _pendingIsExternalTarget stays true on that path.
-                    return _playerPedApplied && _pendingSlot == 0 && !_pendingIsExternalTarget;
+                    // Returning from an external target to its origin counts as origin, as it does
+                    // after finalize.
+                    return _playerPedApplied && _pendingSlot == 0 && (!_pendingIsExternalTarget || _pendingReturnsToExternalOrigin);
                 }
 
                 return _activeSlot == 0;
@@ -114,7 +114,7 @@ namespace CharacterSwitchCore
             {
                 // A return to the external origin is excluded, so the identity stops being
                 // external as soon as that body change is applied.
-                return !string.IsNullOrEmpty(_activeExternalKey) ||
+                return (!string.IsNullOrEmpty(_activeExternalKey) && !(_playerPedApplied && _pendingReturnsToExternalOrigin)) ||
                        (_playerPedApplied && _pendingIsExternalTarget && !_pendingReturnsToExternalOrigin);
             }
         }
@@ -263,10 +263,11 @@ namespace CharacterSwitchCore
                 : externalKey.Trim();
             var name = string.IsNullOrWhiteSpace(displayName) ? key : displayName.Trim();
 
-            // The external origin is captured only once per external session: it is kept while the
-            // stored handle still resolves to a valid ped. Switching from one external target to
-            // another does not overwrite the body to return to.
-            if (_externalOriginPedHandle == 0 || !NativeBridge.IsValid(NativeBridge.ResolvePed(_externalOriginPedHandle)))
+            // The external origin is captured only once per external session: a new session takes
+            // the current player, and within a session it is kept while the stored handle still
+            // resolves to a valid ped. Switching from one external target to another does not
+            // overwrite the body to return to.
+            if (string.IsNullOrEmpty(_activeExternalKey) || _externalOriginPedHandle == 0 || !NativeBridge.IsValid(NativeBridge.ResolvePed(_externalOriginPedHandle)))
             {
                 _externalOriginPedHandle = currentPlayer.Handle;
             }

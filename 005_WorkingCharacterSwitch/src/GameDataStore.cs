@@ -924,8 +924,8 @@ namespace WorkingCharacterSwitch
             {
                 // This can recurse: EnsurePersonalVehicleForSlot calls back here when the existing
                 // vehicle is destroyed. The handle is cleared just above, so the nested call finds
-                // no existing vehicle and spawns a fresh one.
-                EnsurePersonalVehicleForSlot(slot, profile, profilePed, _runtime[slot - 1].LastSpawn, false);
+                // no existing vehicle and spawns a fresh one, beside the ped where it stands now.
+                EnsurePersonalVehicleForSlot(slot, profile, profilePed, new StartupLocationDefinition { LocationId = "personal-vehicle.replacement", Position = profilePed.Position, Heading = profilePed.Heading }, false);
             }
         }
 

@@ -1065,6 +1065,8 @@ namespace WorkingCompanionOperations
                 UnifiedNative.Call(Unified64.BEGIN_TEXT_COMMAND_THEFEED_POST, "STRING");
                 UnifiedNative.Call(Unified64.ADD_TEXT_COMPONENT_SUBSTRING_PLAYER_NAME, message ?? string.Empty);
                 UnifiedNative.Call(postCommand, "CHAR_DEFAULT", "CHAR_DEFAULT", false, 1, sender ?? "WCO", subject ?? string.Empty);
+                // The message-text command only sets up the entry; the ticker post shows it.
+                UnifiedNative.Call(Unified64.END_TEXT_COMMAND_THEFEED_POST_TICKER, false, true);
                 // Returns on success. Falling through to the crew-tag attempt happens only when
                 // the first tier throws.
                 return;
@@ -1096,6 +1098,7 @@ namespace WorkingCompanionOperations
                     subject ?? string.Empty,
                     1f,
                     string.Empty);
+                UnifiedNative.Call(Unified64.END_TEXT_COMMAND_THEFEED_POST_TICKER, false, true);
             }
             catch
             {

@@ -418,7 +418,7 @@ namespace WorkingCompanionOperations
                     currentVehicle);
 
             var horizontalDistance =
-                (vehiclePosition - targetPosition).Length();
+                new Vector3(vehiclePosition.X - targetPosition.X, vehiclePosition.Y - targetPosition.Y, 0f).Length();
 
             var groundZ =
                 ResolveGroundZForManualApproach(targetPosition);

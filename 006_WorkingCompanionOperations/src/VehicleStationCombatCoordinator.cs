@@ -282,6 +282,9 @@ namespace WorkingCompanionOperations
 
                 if (!FireOneMountedWeapon(actor, target, selectedWeapon, targetEntity, targetPosition, diagnostics, source))
                 {
+                    // A selected weapon that cannot fire, such as one reloading, still advances
+                    // the index, so the next call tries the next weapon.
+                    _nextWeaponIndexByLock[rotationKey] = (rotationIndex + 1) % weapons.Count;
                     return 0;
                 }
 

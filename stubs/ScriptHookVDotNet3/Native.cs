@@ -237,8 +237,9 @@ namespace GTA.Native
             Add(0xB87A37EEB7FAA67D, "BEGIN_TEXT_COMMAND_PRINT", BeginText);
             Add(0x6C188BE134E074AA, "ADD_TEXT_COMPONENT_SUBSTRING_PLAYER_NAME", a => { pendingText += a[0].Text; return null; });
             Add(0x2ED7843F8F801023, "END_TEXT_COMMAND_THEFEED_POST_TICKER", a => Print("[feed] " + pendingText));
-            Add(0x1CCD9A37359072CF, "END_TEXT_COMMAND_THEFEED_POST_MESSAGETEXT", a => Print("[feed] " + a[4].Text + " - " + a[5].Text + ": " + pendingText));
-            Add(0x5CBF7BADE20DB93E, "END_TEXT_COMMAND_THEFEED_POST_MESSAGETEXT_WITH_CREW_TAG", a => Print("[feed] " + a[4].Text + " - " + a[5].Text + ": " + pendingText));
+            // The message-text posts only set up the entry; the ticker post shows it.
+            Add(0x1CCD9A37359072CF, "END_TEXT_COMMAND_THEFEED_POST_MESSAGETEXT", MessageText);
+            Add(0x5CBF7BADE20DB93E, "END_TEXT_COMMAND_THEFEED_POST_MESSAGETEXT_WITH_CREW_TAG", MessageText);
             Add(0x9D77056A530643F6, "END_TEXT_COMMAND_PRINT", a => Print("[subtitle] " + pendingText));
             Add(0x1DB21A44B09E8BA3, "MP_TEXT_CHAT_DISABLE", Accept);
             Add(0x1185A8087587322C, "SET_TEXT_INPUT_BOX_ENABLED", Accept);
@@ -308,6 +309,12 @@ namespace GTA.Native
         {
             pendingText = string.Empty;
             return null;
+        }
+
+        private static object MessageText(InputArgument[] a)
+        {
+            pendingText = a[4].Text + " - " + a[5].Text + ": " + pendingText;
+            return feedId + 1;
         }
 
         private static object Print(string line)
