@@ -2,10 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.Serialization.Json;
 using System.Threading;
 using System.Windows.Forms;
 using CharacterProfile;
+using CharacterSwitchCore;
 using GTA;
 using GTA.Math;
 using Newtonsoft.Json.Linq;
@@ -117,6 +119,30 @@ namespace WorkingCharacterSwitch.Tests
         }
 
         [Fact]
+        public void ExternalSessionStartedFromAProfileSlotReturnsToThatSlot()
+        {
+            Start();
+            SwitchSceneCoordinator scene = (SwitchSceneCoordinator)typeof(WorkingCharacterSwitch)
+                .GetField("_switchScene", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_script);
+            Ped first = HostWorld.SpawnPed("a_m_y_business_01", new Vector3(400f, 100f, 0f), false);
+            Assert.True(scene.RequestSwitchToPed(first, _player, "test", "ext:first", null));
+            Tick(30);
+
+            // From the external target to slot 2, then a new external session from slot 2.
+            Press(Keys.T, Keys.D2);
+            Tick(30);
+            Ped slot2 = new Ped(HostWorld.PlayerPed);
+            Assert.Equal("player_one", HostWorld.Get(slot2.Handle).ModelName);
+            Ped second = HostWorld.SpawnPed("a_m_y_business_02", new Vector3(500f, 100f, 0f), false);
+            Assert.True(scene.RequestSwitchToPed(second, slot2, "test", "ext:second", null));
+            Tick(30);
+            Assert.True(scene.RequestToggle(new SwitchTarget("ext:second", second), second, "test"));
+            Tick(30);
+
+            Assert.Equal(slot2.Handle, HostWorld.PlayerPed);
+        }
+
+        [Fact]
         public void SwitchByControllerControls()
         {
             Start();
@@ -133,11 +159,9 @@ namespace WorkingCharacterSwitch.Tests
         [Fact]
         public void TeleportBringsTheCharacterAndAppliesItsPendingLoadout()
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(ProfileFile(2, "weapons.json")));
             WeaponLoadoutDocument loadout = WeaponLoadoutDocument.CreateDefault();
             loadout.Weapons.Add(WeaponEntry.Create("WEAPON_PISTOL", 40, true));
-            using (FileStream stream = File.Create(ProfileFile(2, "weapons.json")))
-                new DataContractJsonSerializer(typeof(WeaponLoadoutDocument)).WriteObject(stream, loadout);
+            WriteProfileFile(2, "weapons.json", loadout);
             new ModKernel(Scripts);
             JObject config = JObject.Parse(File.ReadAllText(ConfigPath));
             config["TeleportModifierKey"] = "O";
@@ -229,6 +253,40 @@ namespace WorkingCharacterSwitch.Tests
 
             Assert.Matches(@"\[feed\] .*(died|killed)", _out.ToString());
             Assert.Contains("\"Ammo\":120", File.ReadAllText(ProfileFile(2, "weapons.json")).Replace(" ", string.Empty));
+        }
+
+        [Fact]
+        public void LostPersonalVehicleIsReplacedBesideTheCharacterWhereItStands()
+        {
+            CharacterProfileManifest manifest = CharacterProfileManifest.CreateDefault(2);
+            manifest.SwitchWithVehicleMode = SwitchWithVehicleMode.PersonalVehicle;
+            PersonalVehicleDocument vehicles = PersonalVehicleDocument.CreateDefault();
+            foreach (string model in new[] { "sultan", "baller" })
+                vehicles.Vehicles.Add(new PersonalVehicleEntry { VehicleModel = model, Enabled = true, UseAsStartupVehicle = true, PreferredSeat = -1 });
+            WriteProfileFile(2, "manifest.json", manifest);
+            WriteProfileFile(2, "vehicles.json", vehicles);
+            Start();
+            Press(Keys.T, Keys.D2);
+            Tick(30);
+            Press(Keys.T, Keys.D2);
+            Tick(30);
+            WorldEntity companion = Spawned("player_one");
+            WorldEntity first = HostWorld.Entities.Single(e => !e.IsPed);
+
+            // Long after the spawn, far from its spawn point on foot, the vehicle is gone.
+            HostWorld.Move(companion.Handle, new Vector3(-900f, 700f, 0f));
+            HostWorld.Delete(first.Handle);
+            Tick(2);
+
+            Assert.Equal(new Vector3(-900f, 700f, 0f), companion.Position);
+            Assert.True(Distance(HostWorld.Entities.Single(e => !e.IsPed), companion) < 10f);
+        }
+
+        private void WriteProfileFile<T>(int slot, string name, T document)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(ProfileFile(slot, name)));
+            using (FileStream stream = File.Create(ProfileFile(slot, name)))
+                new DataContractJsonSerializer(typeof(T)).WriteObject(stream, document);
         }
 
         [Fact]
