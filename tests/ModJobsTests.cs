@@ -238,10 +238,7 @@ namespace WorkingCharacterSwitch.Tests
         {
             Start();
             // Played once, the character's stored loadout is applied, so its weapons are kept.
-            Press(Keys.T, Keys.D2);
-            Tick(30);
-            Press(Keys.T, Keys.D2);
-            Tick(30);
+            SwitchToSlot2AndBack();
             WorldEntity companion = Spawned("player_one");
             HostWorld.GiveWeapon(companion.Handle, WeaponHash.SMG, 120);
             Tick(2);
@@ -266,10 +263,7 @@ namespace WorkingCharacterSwitch.Tests
             WriteProfileFile(2, "manifest.json", manifest);
             WriteProfileFile(2, "vehicles.json", vehicles);
             Start();
-            Press(Keys.T, Keys.D2);
-            Tick(30);
-            Press(Keys.T, Keys.D2);
-            Tick(30);
+            SwitchToSlot2AndBack();
             WorldEntity companion = Spawned("player_one");
             WorldEntity first = HostWorld.Entities.Single(e => !e.IsPed);
 
@@ -280,6 +274,14 @@ namespace WorkingCharacterSwitch.Tests
 
             Assert.Equal(new Vector3(-900f, 700f, 0f), companion.Position);
             Assert.True(Distance(HostWorld.Entities.Single(e => !e.IsPed), companion) < 10f);
+        }
+
+        private void SwitchToSlot2AndBack()
+        {
+            Press(Keys.T, Keys.D2);
+            Tick(30);
+            Press(Keys.T, Keys.D2);
+            Tick(30);
         }
 
         private void WriteProfileFile<T>(int slot, string name, T document)
