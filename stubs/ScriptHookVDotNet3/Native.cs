@@ -314,7 +314,7 @@ namespace GTA.Native
         private static object MessageText(InputArgument[] a)
         {
             pendingText = a[4].Text + " - " + a[5].Text + ": " + pendingText;
-            return feedId + 1;
+            return null;
         }
 
         private static object Print(string line)
