@@ -16,7 +16,7 @@ namespace PrivaZa
         public string MultiJsonFolderName { get; set; }
 
         /// <summary>
-        /// Is carried here for the loader; nothing shown reads it.
+        /// Whether the loader also searches the subfolders of the addon and multi-JSON folders.
         /// </summary>
         public bool RecursiveFolderSearch { get; set; }
 
