@@ -82,17 +82,17 @@ namespace PrivaZa
         /// Throws InvalidOperationException with the failure description when the native is
         /// undeclared or unsupported on this build.
         /// </summary>
-        public static GTA.Native.Hash ToHash(Unified64 native)
+        public static Hash ToHash(Unified64 native)
         {
             return Inspect(native).ToHash();
         }
 
-        public static GTA.Native.Hash ToHash(LegacyOnly64 native)
+        public static Hash ToHash(LegacyOnly64 native)
         {
             return Inspect(native).ToHash();
         }
 
-        public static GTA.Native.Hash ToHash(EnhancedOnly64 native)
+        public static Hash ToHash(EnhancedOnly64 native)
         {
             return Inspect(native).ToHash();
         }
@@ -103,32 +103,32 @@ namespace PrivaZa
         /// </summary>
         public static void Call(Unified64 native, params object[] args)
         {
-            GTA.Native.Function.Call(ToHash(native), ToInputArguments(args));
+            Function.Call(ToHash(native), ToInputArguments(args));
         }
 
         public static void Call(LegacyOnly64 native, params object[] args)
         {
-            GTA.Native.Function.Call(ToHash(native), ToInputArguments(args));
+            Function.Call(ToHash(native), ToInputArguments(args));
         }
 
         public static void Call(EnhancedOnly64 native, params object[] args)
         {
-            GTA.Native.Function.Call(ToHash(native), ToInputArguments(args));
+            Function.Call(ToHash(native), ToInputArguments(args));
         }
 
         public static TResult Call<TResult>(Unified64 native, params object[] args)
         {
-            return GTA.Native.Function.Call<TResult>(ToHash(native), ToInputArguments(args));
+            return Function.Call<TResult>(ToHash(native), ToInputArguments(args));
         }
 
         public static TResult Call<TResult>(LegacyOnly64 native, params object[] args)
         {
-            return GTA.Native.Function.Call<TResult>(ToHash(native), ToInputArguments(args));
+            return Function.Call<TResult>(ToHash(native), ToInputArguments(args));
         }
 
         public static TResult Call<TResult>(EnhancedOnly64 native, params object[] args)
         {
-            return GTA.Native.Function.Call<TResult>(ToHash(native), ToInputArguments(args));
+            return Function.Call<TResult>(ToHash(native), ToInputArguments(args));
         }
 
         /// <summary>
@@ -223,10 +223,10 @@ namespace PrivaZa
             // Float and double use the library's implicit conversions rather than a raw integer
             // cast.
             if (value is float floatValue)
-                return (InputArgument)floatValue;
+                return floatValue;
 
             if (value is double doubleValue)
-                return (InputArgument)doubleValue;
+                return doubleValue;
 
             // Enums backed by a signed type are sign-extended like the signed integers above.
             if (value is Enum enumValue)
@@ -235,7 +235,7 @@ namespace PrivaZa
                     : new InputArgument(unchecked((ulong)Convert.ToInt64(enumValue)));
 
             if (value is string stringValue)
-                return (InputArgument)stringValue;
+                return stringValue;
 
             if (value is IntPtr intPtrValue)
                 return new InputArgument(intPtrValue);
