@@ -3,7 +3,7 @@ namespace ParseModifier
     /// <summary>
     /// Holds only a descriptive constant and has no behavior.
     /// </summary>
-    internal static class ArchiveV0ParseModifierBoundary5
+    internal static class DefaultRepairWriteBackBoundary
     {
         public const string Purpose = "Default repair/write-back boundary";
     }

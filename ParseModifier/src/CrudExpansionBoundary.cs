@@ -3,8 +3,8 @@ namespace ParseModifier
     /// <summary>
     /// Holds only a descriptive constant and has no behavior.
     /// </summary>
-    internal static class ArchiveV0ParseModifierBoundary3
+    internal static class CrudExpansionBoundary
     {
-        public const string Purpose = "Multi-JSON source boundary";
+        public const string Purpose = "CRUD expansion boundary";
     }
 }

@@ -3,8 +3,8 @@ namespace ParseModifier
     /// <summary>
     /// Holds only a descriptive constant and has no behavior.
     /// </summary>
-    internal static class ArchiveV0ParseModifierBoundary1
+    internal static class MultiJsonSourceBoundary
     {
-        public const string Purpose = "Primary JSON source boundary";
+        public const string Purpose = "Multi-JSON source boundary";
     }
 }

@@ -3,8 +3,8 @@ namespace ParseModifier
     /// <summary>
     /// Holds only a descriptive constant and has no behavior.
     /// </summary>
-    internal static class ArchiveV0ParseModifierBoundary6
+    internal static class HybridConfigurationAddonBoundary
     {
-        public const string Purpose = "CRUD expansion boundary";
+        public const string Purpose = "Hybrid configuration/addon boundary";
     }
 }

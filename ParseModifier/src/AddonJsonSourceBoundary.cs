@@ -3,8 +3,8 @@ namespace ParseModifier
     /// <summary>
     /// Holds only a descriptive constant and has no behavior.
     /// </summary>
-    internal static class ArchiveV0ParseModifierBoundary7
+    internal static class AddonJsonSourceBoundary
     {
-        public const string Purpose = "Hybrid configuration/addon boundary";
+        public const string Purpose = "Addon JSON source boundary";
     }
 }

@@ -3,8 +3,8 @@ namespace ParseModifier
     /// <summary>
     /// Holds only a descriptive constant and has no behavior.
     /// </summary>
-    internal static class ArchiveV0ParseModifierBoundary2
+    internal static class VersionAnchorResetBoundary
     {
-        public const string Purpose = "Addon JSON source boundary";
+        public const string Purpose = "Version anchor reset boundary";
     }
 }

@@ -3,8 +3,8 @@ namespace ParseModifier
     /// <summary>
     /// Holds only a descriptive constant and has no behavior.
     /// </summary>
-    internal static class ArchiveV0ParseModifierBoundary4
+    internal static class PrimaryJsonSourceBoundary
     {
-        public const string Purpose = "Version anchor reset boundary";
+        public const string Purpose = "Primary JSON source boundary";
     }
 }
