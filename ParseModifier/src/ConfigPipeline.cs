@@ -88,8 +88,8 @@ namespace ParseModifier
                 return defaults;
             }
 
-            object merged = read.Document == null ? defaults : module.NormalizeConfig(read.Document);
-            object normalized = module.NormalizeConfig(merged);
+            object loaded = read.Document == null ? defaults : module.NormalizeConfig(read.Document);
+            object normalized = module.NormalizeConfig(loaded);
 
             if (ShouldRepair(policy))
             {
