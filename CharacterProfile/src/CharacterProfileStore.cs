@@ -245,7 +245,7 @@ namespace CharacterProfile
             Directory.CreateDirectory(_rootPath);
             // The quarantine folder is left out even when it sits inside the root, so it is never
             // claimed as a slot.
-            var serializedDirectories = Directory.GetDirectories(_rootPath)
+            var existingDirectories = Directory.GetDirectories(_rootPath)
                 .Where(p => !PathsEqual(p, _quarantinePath))
                 .ToList();
 
@@ -265,9 +265,8 @@ namespace CharacterProfile
                     // Prefix match: for slot 1 it also accepts CharacterProfile10 or
                     // CharacterProfile1_old. The used set stops one folder from being given to two
                     // slots.
-                    var sameSlot = serializedDirectories.FirstOrDefault(p => !used.Contains(p)
+                    slotFolder = existingDirectories.FirstOrDefault(p => !used.Contains(p)
                         && Path.GetFileName(p).StartsWith("CharacterProfile" + slot, StringComparison.OrdinalIgnoreCase));
-                    slotFolder = sameSlot;
                 }
                 // No existing folder means a fresh CharacterProfileN is created for the slot.
                 if (slotFolder == null)
