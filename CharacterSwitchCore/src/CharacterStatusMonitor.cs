@@ -5,7 +5,7 @@ using GTA.Native;
 
 namespace CharacterSwitchCore
 {
-    /// <summary>ADR-012: Alive / Dead / Missing + death source. Obtained from NativeBridge monitor state.</summary>
+    /// <summary>Alive / Dead / Missing + death source. Obtained from NativeBridge monitor state.</summary>
     public enum CharacterLifeState
     {
         Missing = 0,
@@ -48,7 +48,7 @@ namespace CharacterSwitchCore
     }
 
     /// <summary>
-    /// ADR-012: observation and event recognition only. Returns (current, previous) snapshots
+    /// Observation and event recognition only. Returns (current, previous) snapshots
     /// for each recognized life-state transition.
     /// </summary>
     public sealed class CharacterStatusMonitor

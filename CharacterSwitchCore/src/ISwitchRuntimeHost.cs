@@ -8,7 +8,7 @@ namespace CharacterSwitchCore
     /// </summary>
     public interface ISwitchRuntimeHost
     {
-        /// <summary>"adr007" | "adr008"</summary>
+        /// <summary>"StartPlayerSwitchTargetRegionGate"; the core logs and ignores any other value.</summary>
         string PreferredStrategy { get; }
 
         /// <summary>
