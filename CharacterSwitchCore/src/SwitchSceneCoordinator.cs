@@ -4,7 +4,7 @@ using GTA.Math;
 
 namespace CharacterSwitchCore
 {
-        public sealed class SwitchSceneCoordinator : IDisposable
+    public sealed class SwitchSceneCoordinator : IDisposable
     {
         private enum CoordinatorState
         {
@@ -587,10 +587,10 @@ namespace CharacterSwitchCore
             // camera gate because the native transition has already stopped.
             var sourceTargetDistance = (float)Math.Sqrt((_snapshot.TargetPosition - _snapshot.SourcePosition).LengthSquared());
             var nativeReportedFinish = switchState == 12;
-            var nearByOrigin = sourceTargetDistance <= 35.0f;
+            var sourceNearTarget = sourceTargetDistance <= 35.0f;
             var cameraNearTarget = cameraTargetDistance <= 220.0f && cameraTargetDistance < cameraSourceDistance;
 
-            if (!nativeReportedFinish && !nearByOrigin && !cameraNearTarget)
+            if (!nativeReportedFinish && !sourceNearTarget && !cameraNearTarget)
             {
                 CoreWarn("Early native switch end recovery rejected. " +
                          "switchState=" + switchState +
