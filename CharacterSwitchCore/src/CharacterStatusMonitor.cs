@@ -171,7 +171,7 @@ namespace CharacterSwitchCore
             // A blank key falls back to the slot, e.g. slot 0 gives "origin" and slot 3 gives
             // "slot:3", so unnamed subjects in different slots stay apart.
             string safeKey = String.IsNullOrWhiteSpace(key)
-                ? (slot == 0 ? "origin" : "slot:" + slot)
+                ? (slot == IdentitySlots.Origin ? "origin" : "slot:" + slot)
                 : key.Trim();
             string safeName = String.IsNullOrWhiteSpace(displayName) ? safeKey : displayName.Trim();
 

@@ -49,7 +49,7 @@ namespace CharacterSwitchCore
         {
             _host = host ?? throw new ArgumentNullException(nameof(host));
             _switchLog = switchLog ?? SwitchCoreDiagnostics.Disabled();
-            _activeSlot = 0;
+            _activeSlot = IdentitySlots.Origin;
             _pendingSlot = -1;
             _state = CoordinatorState.Idle;
             _lastObservedSwitchState = int.MinValue;
@@ -86,10 +86,10 @@ namespace CharacterSwitchCore
                 {
                     // Returning from an external target to its origin counts as origin, as it does
                     // after finalize.
-                    return _playerPedApplied && _pendingSlot == 0 && (!_pendingIsExternalTarget || _pendingReturnsToExternalOrigin);
+                    return _playerPedApplied && _pendingSlot == IdentitySlots.Origin && (!_pendingIsExternalTarget || _pendingReturnsToExternalOrigin);
                 }
 
-                return _activeSlot == 0;
+                return _activeSlot == IdentitySlots.Origin;
             }
         }
 
@@ -178,18 +178,18 @@ namespace CharacterSwitchCore
             // Requesting the slot that is already active toggles back to origin (slot 0) instead
             // of switching to the same ped.
             var returnsToOrigin = string.IsNullOrEmpty(_activeExternalKey) && _activeSlot == slot1To8;
-            var requested = returnsToOrigin ? 0 : slot1To8;
+            var requested = returnsToOrigin ? IdentitySlots.Origin : slot1To8;
 
             _requestSource = source ?? "unknown";
 
             // The origin is registered with the host only when leaving the origin body, so it
             // records the ped the player started in.
-            if (_activeSlot == 0 && string.IsNullOrEmpty(_activeExternalKey))
+            if (_activeSlot == IdentitySlots.Origin && string.IsNullOrEmpty(_activeExternalKey))
             {
                 _host.RegisterOriginFromCurrentPlayer(currentPlayer);
                 CoreInfo("RequestToggle resolved origin -> slot " + requested + ".");
             }
-            else if (requested == 0)
+            else if (requested == IdentitySlots.Origin)
             {
                 CoreInfo("RequestToggle resolved slot " + _activeSlot + " -> origin.");
             }
@@ -274,7 +274,7 @@ namespace CharacterSwitchCore
 
             // External targets use slot 0 together with _pendingIsExternalTarget, keeping them out
             // of the profile slot namespace.
-            _pendingSlot = 0;
+            _pendingSlot = IdentitySlots.Origin;
             _pendingIsExternalTarget = true;
             _pendingReturnsToExternalOrigin = false;
             _pendingExternalKey = key;
@@ -323,7 +323,7 @@ namespace CharacterSwitchCore
                     return false;
                 }
 
-                _pendingSlot = 0;
+                _pendingSlot = IdentitySlots.Origin;
                 _pendingIsExternalTarget = true;
                 // Returning to the external origin still goes through the external path, so
                 // FinalizeSwitch clears the active external key and does not store a profile slot.
@@ -718,12 +718,12 @@ namespace CharacterSwitchCore
                 if (_pendingReturnsToExternalOrigin)
                 {
                     _activeExternalKey = null;
-                    _activeSlot = 0;
+                    _activeSlot = IdentitySlots.Origin;
                 }
                 else
                 {
                     _activeExternalKey = _pendingExternalKey;
-                    _activeSlot = 0;
+                    _activeSlot = IdentitySlots.Origin;
                 }
             }
             else
@@ -743,7 +743,7 @@ namespace CharacterSwitchCore
             _host.OnIdentitySwitched(new SwitchCompletedContext
             {
                 ActiveSlot = _activeSlot,
-                ActiveIsOrigin = string.IsNullOrEmpty(_activeExternalKey) && _activeSlot == 0,
+                ActiveIsOrigin = string.IsNullOrEmpty(_activeExternalKey) && _activeSlot == IdentitySlots.Origin,
                 ActiveProfileSlot = string.IsNullOrEmpty(_activeExternalKey) && IdentitySlots.IsProfile(_activeSlot) ? _activeSlot : 0,
                 ActiveIsExternalTarget = !string.IsNullOrEmpty(_activeExternalKey),
                 ActiveExternalKey = _activeExternalKey,
@@ -758,7 +758,7 @@ namespace CharacterSwitchCore
                 // The display name is read before ResetPendingState clears it.
                 _host.NotifyRaw("Switched to " + (string.IsNullOrEmpty(_pendingExternalDisplayName) ? _activeExternalKey : _pendingExternalDisplayName) + ".");
             }
-            else if (_activeSlot == 0)
+            else if (_activeSlot == IdentitySlots.Origin)
             {
                 _host.NotifyRaw("Switched to original.");
             }
