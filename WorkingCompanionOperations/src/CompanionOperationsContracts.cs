@@ -18,7 +18,7 @@ namespace WorkingCompanionOperations
         void OnProfileLoaded(int slot, string modelName);
         void OnPedDeleted(int slot, int pedHandle);
         bool ToggleBodyguardMode(int slot, CompanionOperationContext context);
-        bool ForceRegroupToSlot(int targetSlot, CompanionOperationContext context);
+        bool ForceRegroupToSlot(int actorSlot, CompanionOperationContext context);
         CompanionVehicleTeleportResult ForceTeleportIntoVehicle(
             int actorSlot,
             CompanionOperationContext context);

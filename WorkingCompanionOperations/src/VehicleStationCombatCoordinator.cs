@@ -43,12 +43,12 @@ namespace WorkingCompanionOperations
             ThreatTarget target = threats == null ? null : threats.FindBestAirThreatFor(actor.Slot) ?? threats.FindBestGroundThreatFor(actor.Slot);
             if (target == null) return;
 
-            int kills;
+            int fired;
             if (mode.Mode == CompanionVehicleSeatMode.MountedWeaponStation)
             {
                 // The returned count is at most one, since the scheduled path fires a single
                 // weapon per call.
-                kills = FireMountedWeaponsScheduled(
+                fired = FireMountedWeaponsScheduled(
                     actor,
                     target,
                     mode,
@@ -59,9 +59,9 @@ namespace WorkingCompanionOperations
                 // When nothing fired, control falls through; the drive-by branch below only
                 // applies to the other seat mode, so a station that fired nothing simply waits for
                 // the next tick.
-                if (kills > 0)
+                if (fired > 0)
                 {
-                    diagnostics.TraceThrottled("station:" + actor.Slot, "Mounted station fired slot=" + actor.Slot + ", weapons=" + kills + ".");
+                    diagnostics.TraceThrottled("station:" + actor.Slot, "Mounted station fired slot=" + actor.Slot + ", weapons=" + fired + ".");
                     return;
                 }
             }
@@ -355,7 +355,7 @@ namespace WorkingCompanionOperations
         {
             if (actor == null || target == null || weapons == null || weapons.Count == 0) return 0;
 
-            int kills = 0;
+            int fired = 0;
             int targetEntity = ResolveTargetEntity(target);
             Vector3 targetPosition = ResolveTargetPosition(target, targetEntity);
 
@@ -364,11 +364,11 @@ namespace WorkingCompanionOperations
                 MountedWeaponDefinition weapon = weapons[i];
                 if (FireOneMountedWeapon(actor, target, weapon, targetEntity, targetPosition, diagnostics, source))
                 {
-                    kills++;
+                    fired++;
                 }
             }
 
-            return kills;
+            return fired;
         }
 
         /// <summary>
