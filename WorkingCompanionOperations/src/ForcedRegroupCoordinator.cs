@@ -573,7 +573,7 @@ namespace WorkingCompanionOperations
                     vehicle,
                     targetPosition,
                     20.0f,
-                    262144,
+                    CompanionDrivingStyles.ShortestPath,
                     12.0f);
             }
 

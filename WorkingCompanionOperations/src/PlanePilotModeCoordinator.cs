@@ -35,7 +35,7 @@ namespace WorkingCompanionOperations
             // every 8 slots: slot 1 gets 90, slot 3 gets 120, slot 8 gets 195, and slot 9 wraps
             // back to 90.
             int bay = slot <= 0 ? 0 : slot - 1;
-            return 90.0f + (float)((bay % 8) * 15);
+            return 90.0f + (bay % 8) * 15;
         }
 
         public float ResolveOrbitRadius(int slot)
@@ -43,7 +43,7 @@ namespace WorkingCompanionOperations
             int bay = slot <= 0 ? 0 : slot - 1;
             // Orbit radius cycles every 4 slots: slot 1 gets 150, slot 4 gets 270, and slot 5
             // wraps back to 150.
-            return 150.0f + (float)((bay % 4) * 40);
+            return 150.0f + (bay % 4) * 40;
         }
     }
 
