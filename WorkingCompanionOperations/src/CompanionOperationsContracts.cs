@@ -1,7 +1,4 @@
 using System;
-using GTA;
-using GTA.Math;
-using GTA.Native;
 
 namespace WorkingCompanionOperations
 {
