@@ -14,7 +14,7 @@ namespace WorkingCharacterSwitch
     /// <summary>
     /// Composition root boundary
     /// </summary>
-    internal static class ArchiveV0WorkingCharacterSwitchBoundary1
+    internal static class CompositionRootBoundary
     {
         public const string Purpose = "Composition root boundary";
     }
@@ -22,7 +22,7 @@ namespace WorkingCharacterSwitch
     /// <summary>
     /// Keyboard input provider boundary
     /// </summary>
-    internal static class ArchiveV0WorkingCharacterSwitchBoundary2
+    internal static class KeyboardInputProviderBoundary
     {
         public const string Purpose = "Keyboard input provider boundary";
     }
@@ -30,7 +30,7 @@ namespace WorkingCharacterSwitch
     /// <summary>
     /// Controller input provider boundary
     /// </summary>
-    internal static class ArchiveV0WorkingCharacterSwitchBoundary3
+    internal static class ControllerInputProviderBoundary
     {
         public const string Purpose = "Controller input provider boundary";
     }
@@ -38,7 +38,7 @@ namespace WorkingCharacterSwitch
     /// <summary>
     /// Input action queue boundary
     /// </summary>
-    internal static class ArchiveV0WorkingCharacterSwitchBoundary4
+    internal static class InputActionQueueBoundary
     {
         public const string Purpose = "Input action queue boundary";
     }
@@ -46,7 +46,7 @@ namespace WorkingCharacterSwitch
     /// <summary>
     /// Notification boundary
     /// </summary>
-    internal static class ArchiveV0WorkingCharacterSwitchBoundary5
+    internal static class NotificationBoundary
     {
         public const string Purpose = "Notification boundary";
     }
@@ -54,7 +54,7 @@ namespace WorkingCharacterSwitch
     /// <summary>
     /// Vehicle ownership boundary
     /// </summary>
-    internal static class ArchiveV0WorkingCharacterSwitchBoundary6
+    internal static class VehicleOwnershipBoundary
     {
         public const string Purpose = "Vehicle ownership boundary";
     }
@@ -62,7 +62,7 @@ namespace WorkingCharacterSwitch
     /// <summary>
     /// Model registry boundary
     /// </summary>
-    internal static class ArchiveV0WorkingCharacterSwitchBoundary7
+    internal static class ModelRegistryBoundary
     {
         public const string Purpose = "Model registry boundary";
     }
@@ -70,7 +70,7 @@ namespace WorkingCharacterSwitch
     /// <summary>
     /// Startup orchestration boundary
     /// </summary>
-    internal static class ArchiveV0WorkingCharacterSwitchBoundary8
+    internal static class StartupOrchestrationBoundary
     {
         public const string Purpose = "Startup orchestration boundary";
     }
@@ -78,7 +78,7 @@ namespace WorkingCharacterSwitch
     /// <summary>
     /// Legacy DirectInput boundary
     /// </summary>
-    internal static class ArchiveV0WorkingCharacterSwitchBoundary9
+    internal static class LegacyDirectInputBoundary
     {
         public const string Purpose = "Legacy DirectInput boundary";
     }
@@ -86,17 +86,17 @@ namespace WorkingCharacterSwitch
     /// <summary>
     /// Enhanced XInput boundary
     /// </summary>
-    internal static class ArchiveV0WorkingCharacterSwitchBoundary10
+    internal static class EnhancedXInputBoundary
     {
         public const string Purpose = "Enhanced XInput boundary";
     }
 
     /// <summary>
-    /// Archive v1 feature-growth boundary
+    /// Feature-growth boundary
     /// </summary>
-    internal static class ArchiveV0WorkingCharacterSwitchBoundary11
+    internal static class FeatureGrowthBoundary
     {
-        public const string Purpose = "Archive v1 feature-growth boundary";
+        public const string Purpose = "Feature-growth boundary";
     }
 
     public sealed class ModKernel
