@@ -11,11 +11,6 @@ namespace WorkingCharacterSwitch
 {
     public sealed class GameDataStore
     {
-        private const long GetDisplayNameFromVehicleModelHash = -5614393605194657767L;
-        private const long IsEntityDeadHash = 6887467227441538385L;
-        private const long IsEntityOnFireHash = 2941975181394786827L;
-        private const long IsVehicleDriveableHash = 5486543479196481881L;
-
         private readonly ModKernel _kernel;
         private readonly CharacterProfileStore _profileStore;
         private readonly IReadOnlyList<LoadedCharacterProfile> _profiles;
@@ -994,7 +989,7 @@ namespace WorkingCharacterSwitch
 
             try
             {
-                return PrivaZa.UnifiedNative.Call<string>(unchecked((PrivaZa.Unified64)GetDisplayNameFromVehicleModelHash), modelHash);
+                return PrivaZa.UnifiedNative.Call<string>(PrivaZa.Unified64.GET_DISPLAY_NAME_FROM_VEHICLE_MODEL, modelHash);
             }
             catch
             {
@@ -1068,7 +1063,7 @@ namespace WorkingCharacterSwitch
 
             try
             {
-                return PrivaZa.UnifiedNative.Call<bool>(unchecked((PrivaZa.Unified64)IsEntityDeadHash), entity.Handle, false);
+                return PrivaZa.UnifiedNative.Call<bool>(PrivaZa.Unified64.IS_ENTITY_DEAD, entity.Handle, false);
             }
             catch
             {
@@ -1082,7 +1077,7 @@ namespace WorkingCharacterSwitch
 
             try
             {
-                return PrivaZa.UnifiedNative.Call<bool>(unchecked((PrivaZa.Unified64)IsEntityOnFireHash), entity.Handle);
+                return PrivaZa.UnifiedNative.Call<bool>(PrivaZa.Unified64.IS_ENTITY_ON_FIRE, entity.Handle);
             }
             catch
             {
@@ -1096,7 +1091,7 @@ namespace WorkingCharacterSwitch
 
             try
             {
-                return PrivaZa.UnifiedNative.Call<bool>(unchecked((PrivaZa.Unified64)IsVehicleDriveableHash), vehicle.Handle, checkFire);
+                return PrivaZa.UnifiedNative.Call<bool>(PrivaZa.Unified64.IS_VEHICLE_DRIVEABLE, vehicle.Handle, checkFire);
             }
             catch
             {
