@@ -1314,13 +1314,13 @@ namespace WorkingCharacterSwitch
                 // A respawn after death ignores the last-known position, so the character does not
                 // reappear where it died.
                 bool explicitEligible = !deadExistingPed && IsExplicitLastKnownEligible(profile);
-                location = _startup.ResolveStartupLocation(profile, CollectOccupiedPositions((Ped)null), explicitEligible);
+                location = _startup.ResolveStartupLocation(profile, CollectOccupiedPositions(null), explicitEligible);
             }
             else
             {
                 // Uses the larger of the global and per-profile minimum spacing.
                 float minDist = Math.Max(_kernel.Startup.MinimumDistanceBetweenCharacters, profile.Manifest.MinimumDistanceBetweenCharacters);
-                location = _startup.ResolveNearestSafeLocation(location.Position, location.Heading, CollectOccupiedPositions((Ped)null), minDist, location.LocationId + ".spawn.safe");
+                location = _startup.ResolveNearestSafeLocation(location.Position, location.Heading, CollectOccupiedPositions(null), minDist, location.LocationId + ".spawn.safe");
             }
 
             if (location == null)
@@ -1727,7 +1727,7 @@ namespace WorkingCharacterSwitch
                 RegisterOriginFromCurrentPlayer(currentPlayer);
             }
 
-            StartupLocationDefinition nextOrigin = _startup.ResolveStartupLocation(null, CollectOccupiedPositions((Ped)null), false);
+            StartupLocationDefinition nextOrigin = _startup.ResolveStartupLocation(null, CollectOccupiedPositions(null), false);
             Vector3 pos = nextOrigin == null
                 ? (NativeBridge.IsValid(currentPlayer) ? currentPlayer.Position + currentPlayer.ForwardVector * 3f : Vector3.Zero)
                 : nextOrigin.Position;

@@ -113,7 +113,7 @@ namespace WorkingCharacterSwitch
                 int hash = ResolveHash(entry.WeaponHash, entry.WeaponHashName ?? entry.WeaponName);
                 if (hash == 0) continue;
 
-                Weapon weapon = ped.Weapons.Give((WeaponHash)(uint)hash, entry.Ammo, false, true);
+                Weapon weapon = ped.Weapons.Give((WeaponHash)hash, entry.Ammo, false, true);
                 if (weapon == null) continue;
                 weapon.Ammo = entry.Ammo;
                 if (entry.Components != null)
@@ -122,16 +122,16 @@ namespace WorkingCharacterSwitch
                     {
                         if (componentEntry == null || !componentEntry.IsActive) continue;
                         int componentHash = ResolveHash(componentEntry.ComponentHash, componentEntry.ComponentHashName ?? componentEntry.ComponentName);
-                        WeaponComponent component = componentHash == 0 ? null : weapon.Components[(WeaponComponentHash)(uint)componentHash];
+                        WeaponComponent component = componentHash == 0 ? null : weapon.Components[(WeaponComponentHash)componentHash];
                         if (component != null) component.Active = true;
                     }
                 }
                 weapon.Tint = entry.TintIndex;
                 given++;
-                if (entry.EquipOnSpawn) selected = (WeaponHash)(uint)hash;
+                if (entry.EquipOnSpawn) selected = (WeaponHash)hash;
             }
 
-            if (loadout.SelectedWeaponHash != 0) selected = (WeaponHash)(uint)loadout.SelectedWeaponHash;
+            if (loadout.SelectedWeaponHash != 0) selected = (WeaponHash)loadout.SelectedWeaponHash;
             if (selected != WeaponHash.Unarmed) ped.Weapons.Select(selected);
 
             _lastAliveBySlot[slot - 1] = loadout;
@@ -175,13 +175,13 @@ namespace WorkingCharacterSwitch
 
                 WeaponEntry entry = WeaponEntry.Create(hash.ToString(), weapon.Ammo, hash == selected);
                 entry.WeaponHashName = "WEAPON_" + hash.ToString().ToUpperInvariant();
-                entry.WeaponHash = unchecked((int)(uint)hash);
+                entry.WeaponHash = unchecked((int)hash);
                 entry.TintIndex = weapon.Tint;
                 foreach (WeaponComponent component in weapon.Components)
                 {
                     if (component == null || !component.Active) continue;
                     WeaponComponentEntry componentEntry = WeaponComponentEntry.Create(component.ComponentHash.ToString());
-                    componentEntry.ComponentHash = unchecked((int)(uint)component.ComponentHash);
+                    componentEntry.ComponentHash = unchecked((int)component.ComponentHash);
                     entry.Components.Add(componentEntry);
                 }
                 loadout.Weapons.Add(entry);
@@ -190,7 +190,7 @@ namespace WorkingCharacterSwitch
             if (selected != WeaponHash.Unarmed)
             {
                 loadout.SelectedWeaponName = selected.ToString();
-                loadout.SelectedWeaponHash = unchecked((int)(uint)selected);
+                loadout.SelectedWeaponHash = unchecked((int)selected);
             }
             return loadout;
         }

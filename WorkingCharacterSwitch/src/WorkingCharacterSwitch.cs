@@ -370,7 +370,7 @@ namespace WorkingCharacterSwitch
             _data.CleanupSpawnedEntities(Game.Player?.Character, "Script aborted");
             _world.Dispose();
             _saveProgress.Dispose();
-            ((IDisposable)_companion).Dispose();
+            _companion.Dispose();
         }
 
         /// <summary>
