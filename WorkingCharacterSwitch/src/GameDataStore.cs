@@ -295,7 +295,7 @@ namespace WorkingCharacterSwitch
                 return true;
             }
 
-            for (int slot = 1; slot <= 8; slot++)
+            for (int slot = IdentitySlots.FirstProfile; slot <= IdentitySlots.LastProfile; slot++)
             {
                 Ped profilePed = GetProfilePed(slot);
                 if (!NativeBridge.IsValid(profilePed) || profilePed.Handle != ped.Handle) continue;
@@ -331,7 +331,7 @@ namespace WorkingCharacterSwitch
                 AddStatusSubject(subjects, keys, 0, "origin", string.IsNullOrWhiteSpace(_origin.ModelName) ? "player_zero" : _origin.ModelName, originPed, false);
             }
 
-            for (int slot = 1; slot <= 8; slot++)
+            for (int slot = IdentitySlots.FirstProfile; slot <= IdentitySlots.LastProfile; slot++)
             {
                 Ped profilePed = GetProfilePed(slot);
                 bool playerControlled = NativeBridge.Exists(profilePed) && profilePed.Handle == liveHandle;
@@ -578,13 +578,13 @@ namespace WorkingCharacterSwitch
             Ped originPed = NativeBridge.ResolvePed(_origin.PedHandle);
             AddPedOccupiedPosition(positions, seen, originPed, excludedHandle);
 
-            for (int slot = 1; slot <= 8; slot++)
+            for (int slot = IdentitySlots.FirstProfile; slot <= IdentitySlots.LastProfile; slot++)
             {
                 Ped ped = GetProfilePed(slot);
                 AddPedOccupiedPosition(positions, seen, ped, excludedHandle);
             }
 
-            for (int ownerSlot = 1; ownerSlot <= 8; ownerSlot++)
+            for (int ownerSlot = IdentitySlots.FirstProfile; ownerSlot <= IdentitySlots.LastProfile; ownerSlot++)
             {
                 Vehicle vehicle = ResolveVehicle(_runtime[ownerSlot - 1].PersonalVehicleHandle);
                 if (NativeBridge.IsValid(vehicle) && seen.Add(vehicle.Handle))
@@ -671,7 +671,7 @@ namespace WorkingCharacterSwitch
                 CacheProfileProgressFromPed(liveProfileSlot, livePlayer, reason ?? "VehicleOwnershipTick");
             }
 
-            for (int ownerSlot = 1; ownerSlot <= 8; ownerSlot++)
+            for (int ownerSlot = IdentitySlots.FirstProfile; ownerSlot <= IdentitySlots.LastProfile; ownerSlot++)
             {
                 CheckActivePersonalVehicleOwnership(ownerSlot, reason ?? "VehicleOwnershipTick");
             }
@@ -680,7 +680,7 @@ namespace WorkingCharacterSwitch
         public int SnapshotAllLiveProfileVehicles(string reason)
         {
             int count = 0;
-            for (int slot = 1; slot <= 8; slot++)
+            for (int slot = IdentitySlots.FirstProfile; slot <= IdentitySlots.LastProfile; slot++)
             {
                 Ped ped = GetProfilePed(slot);
                 if (!NativeBridge.IsValid(ped) || !NativeBridge.IsAlivePed(ped)) continue;
@@ -885,7 +885,7 @@ namespace WorkingCharacterSwitch
         private int ResolveProfileSlotForPed(Ped ped)
         {
             if (!NativeBridge.IsValid(ped)) return 0;
-            for (int slot = 1; slot <= 8; slot++)
+            for (int slot = IdentitySlots.FirstProfile; slot <= IdentitySlots.LastProfile; slot++)
             {
                 Ped profilePed = GetProfilePed(slot);
                 if (!NativeBridge.IsValid(profilePed)) continue;
@@ -1349,7 +1349,7 @@ namespace WorkingCharacterSwitch
 
         private void NormalizeUnavailableGen9VehicleAllowLists(string reason)
         {
-            for (int slot = 1; slot <= 8; slot++)
+            for (int slot = IdentitySlots.FirstProfile; slot <= IdentitySlots.LastProfile; slot++)
             {
                 LoadedCharacterProfile profile = GetProfile(slot);
                 RemoveUnavailableGen9VehiclesFromRandomAllowList(slot, profile, reason ?? "Gen9VehicleGate");

@@ -34,7 +34,7 @@ namespace WorkingCharacterSwitch
         /// <summary>
         /// Controller slot selection always stays between 1 and 8 and wraps at both ends.
         /// </summary>
-        private int _controllerSelectedSlot = 1;
+        private int _controllerSelectedSlot = IdentitySlots.FirstProfile;
 
         public InputRouter(ModKernel kernel)
         {
@@ -197,9 +197,9 @@ namespace WorkingCharacterSwitch
             if (NativeBridge.IsControlJustPressed(controller.PrevSlotControl))
             {
                 _controllerSelectedSlot--;
-                if (_controllerSelectedSlot < 1)
+                if (_controllerSelectedSlot < IdentitySlots.FirstProfile)
                 {
-                    _controllerSelectedSlot = 8;
+                    _controllerSelectedSlot = IdentitySlots.LastProfile;
                 }
                 return;
             }
@@ -207,9 +207,9 @@ namespace WorkingCharacterSwitch
             if (NativeBridge.IsControlJustPressed(controller.NextSlotControl))
             {
                 _controllerSelectedSlot++;
-                if (_controllerSelectedSlot > 8)
+                if (_controllerSelectedSlot > IdentitySlots.LastProfile)
                 {
-                    _controllerSelectedSlot = 1;
+                    _controllerSelectedSlot = IdentitySlots.FirstProfile;
                 }
                 return;
             }

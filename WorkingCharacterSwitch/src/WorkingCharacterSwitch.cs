@@ -527,7 +527,7 @@ namespace WorkingCharacterSwitch
             };
 
             // Slots are 1-based while the arrays are 0-based, so slot 1 is stored at index 0.
-            for (int slot = 1; slot <= 8; slot++)
+            for (int slot = IdentitySlots.FirstProfile; slot <= IdentitySlots.LastProfile; slot++)
             {
                 int idx = slot - 1;
                 var ped = data?.GetProfilePed(slot);
