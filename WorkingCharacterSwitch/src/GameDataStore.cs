@@ -5,7 +5,6 @@ using CharacterProfile;
 using CharacterSwitchCore;
 using GTA;
 using GTA.Math;
-using ProfileVector3 = CharacterProfile.ProfileVector3;
 
 namespace WorkingCharacterSwitch
 {

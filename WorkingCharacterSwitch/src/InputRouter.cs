@@ -1,7 +1,6 @@
 using System.Windows.Forms;
 using CharacterSwitchCore;
 using GTA.Native;
-using WorkingCharacterSwitch;
 
 namespace WorkingCharacterSwitch
 {
