@@ -54,16 +54,16 @@ namespace WorkingCharacterSwitch
 
         private void OnTick(object sender, EventArgs e)
         {
-            Ped ped0 = Game.Player?.Character;
-            if (!NativeBridge.IsValid(ped0))
+            Ped player = Game.Player?.Character;
+            if (!NativeBridge.IsValid(player))
             {
                 _kernel.Debug.Trace("Tick skipped because player ped is invalid.");
                 return;
             }
 
             // The switch scene may swap the player ped during its tick, so every later step uses a
-            // freshly read ped rather than ped0.
-            _switchScene.Tick(ped0);
+            // freshly read ped rather than player.
+            _switchScene.Tick(player);
 
             Ped livePlayer = Game.Player?.Character;
             if (!NativeBridge.IsValid(livePlayer))
