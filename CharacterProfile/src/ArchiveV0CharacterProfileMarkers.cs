@@ -3,7 +3,7 @@ namespace CharacterProfile
     /// <summary>
     /// Archive v0 boundary markers for ped customization data.
     /// </summary>
-    internal static class ArchiveV0CharacterProfileBoundary1
+    internal static class PedCustomizationDataBoundary
     {
         /// <summary>
         /// Constant string only; nothing in these records reads it.
@@ -14,7 +14,7 @@ namespace CharacterProfile
     /// <summary>
     /// Archive v0 boundary markers for vehicle tuning data.
     /// </summary>
-    internal static class ArchiveV0CharacterProfileBoundary2
+    internal static class VehicleTuningDataBoundary
     {
         public const string Purpose = "Vehicle tuning data boundary";
     }
@@ -22,7 +22,7 @@ namespace CharacterProfile
     /// <summary>
     /// Archive v0 boundary markers for outfit/accessory data.
     /// </summary>
-    internal static class ArchiveV0CharacterProfileBoundary3
+    internal static class OutfitAccessoryDataBoundary
     {
         public const string Purpose = "Outfit/accessory data boundary";
     }
