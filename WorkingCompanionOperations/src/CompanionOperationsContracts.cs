@@ -2,11 +2,11 @@ using System;
 
 namespace WorkingCompanionOperations
 {
-    internal static class ArchiveV0CompanionBoundary1 { public const string Purpose = "ParseModifier catalog bridge boundary"; }
-    internal static class ArchiveV0CompanionBoundary2 { public const string Purpose = "Boat/submarine platform boundary"; }
-    internal static class ArchiveV0CompanionBoundary3 { public const string Purpose = "VTOL platform boundary"; }
-    internal static class ArchiveV0CompanionBoundary4 { public const string Purpose = "Rocket boost platform boundary"; }
-    internal static class ArchiveV0CompanionBoundary5 { public const string Purpose = "Controller command boundary"; }
+    internal static class ParseModifierCatalogBridgeBoundary { public const string Purpose = "ParseModifier catalog bridge boundary"; }
+    internal static class BoatSubmarinePlatformBoundary { public const string Purpose = "Boat/submarine platform boundary"; }
+    internal static class VtolPlatformBoundary { public const string Purpose = "VTOL platform boundary"; }
+    internal static class RocketBoostPlatformBoundary { public const string Purpose = "Rocket boost platform boundary"; }
+    internal static class ControllerCommandBoundary { public const string Purpose = "Controller command boundary"; }
     public interface ICompanionOperationsRuntime : IDisposable
     {
 
