@@ -84,10 +84,10 @@ namespace WorkingCompanionOperations
                     CompanionNativeBridge.ApplyPostSwitchCombatRecovery(actor.PedHandle);
                     // The seat mode is resolved after normalization because it depends on the
                     // refreshed vehicle handle and seat index.
-                    VehicleSeatMode recoverMode = VehicleSeatModeResolver.Resolve(actor, _vehicleWeapons);
+                    VehicleSeatMode seatMode = VehicleSeatModeResolver.Resolve(actor, _vehicleWeapons);
                     if (actor.VehicleHandle != 0 || CompanionNativeBridge.IsPedInAnyVehicle(actor.PedHandle))
                     {
-                        _seatLock.Apply(actor, recoverMode);
+                        _seatLock.Apply(actor, seatMode);
                     }
                 }
             }
@@ -515,8 +515,7 @@ namespace WorkingCompanionOperations
                 return;
             }
 
-            DateTime until = DateTime.UtcNow.AddMilliseconds(Math.Max(0, milliseconds));
-            _postSwitchRecoveryUntilBySlot[slot] = until;
+            _postSwitchRecoveryUntilBySlot[slot] = DateTime.UtcNow.AddMilliseconds(Math.Max(0, milliseconds));
             CompanionOperationsLog.Write(_logPath, "Slot recovery marked. slot=" + slot.ToString() + ", ms=" + milliseconds.ToString() + ", reason=" + (reason ?? string.Empty) + ".");
         }
 
