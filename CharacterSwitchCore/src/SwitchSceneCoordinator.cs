@@ -387,14 +387,14 @@ namespace CharacterSwitchCore
 
             // These keys and names are used when the caller gives none. They are derived from the
             // pending fields, which must already be set before this method is called.
-            var fallbackTargetKey = string.IsNullOrWhiteSpace(targetKey)
+            var resolvedTargetKey = string.IsNullOrWhiteSpace(targetKey)
                 ? (IdentitySlots.IsProfile(_pendingSlot) ? "slot:" + _pendingSlot
                     : _pendingIsExternalTarget && !_pendingReturnsToExternalOrigin ? "external" : "origin")
                 : targetKey.Trim();
 
-            var fallbackTargetName = string.IsNullOrWhiteSpace(targetDisplayName)
+            var resolvedTargetName = string.IsNullOrWhiteSpace(targetDisplayName)
                 ? (IdentitySlots.IsProfile(_pendingSlot) ? "slot " + _pendingSlot
-                    : _pendingIsExternalTarget && !_pendingReturnsToExternalOrigin ? fallbackTargetKey : "original")
+                    : _pendingIsExternalTarget && !_pendingReturnsToExternalOrigin ? resolvedTargetKey : "original")
                 : targetDisplayName.Trim();
 
             // Per-request progress flags and log sentinels are reset before any abort path, so a
@@ -418,7 +418,7 @@ namespace CharacterSwitchCore
                 : _activeExternalKey;
             // The snapshot fixes both positions and vehicle seats before anything is frozen.
             // Camera gating and seat restoration later use these values, not live positions.
-            _snapshot = SwitchStateSnapshot.Build(currentPlayer, target, _activeSlot, _pendingSlot, sourceKey, fallbackTargetKey);
+            _snapshot = SwitchStateSnapshot.Build(currentPlayer, target, _activeSlot, _pendingSlot, sourceKey, resolvedTargetKey);
 
             // Both peds lose collision and are frozen during the transition.
             // ReleaseProtectedEntities undoes this on finalize and on abort.
@@ -434,7 +434,7 @@ namespace CharacterSwitchCore
                      " switchType=" + _activeSwitchType +
                      " sourceKey=" + _snapshot.SourceKey +
                      " targetKey=" + _snapshot.TargetKey +
-                     " targetName=" + fallbackTargetName);
+                     " targetName=" + resolvedTargetName);
 
             BeginNativeSwitch(currentPlayer, target);
         }
@@ -483,14 +483,14 @@ namespace CharacterSwitchCore
         private void TickWaitingForSwitchProgress()
         {
             var nativeInProgress = NativeBridge.IsPlayerSwitchInProgress();
-            var state = NativeBridge.GetPlayerSwitchState();
+            var switchState = NativeBridge.GetPlayerSwitchState();
             // If the native switch has not reported progress yet, this state keeps waiting every
             // tick with no timeout.
             if (nativeInProgress)
             {
                 _hasEnteredNativeSwitchProgress = true;
-                _lastObservedSwitchState = state;
-                CoreTrace("Native player switch entered progress. switchState=" + state +
+                _lastObservedSwitchState = switchState;
+                CoreTrace("Native player switch entered progress. switchState=" + switchState +
                           "; waiting for target-region gate before CHANGE_PLAYER_PED.");
                 SetState(CoordinatorState.WaitingForTargetRegionGate);
                 return;
@@ -500,13 +500,13 @@ namespace CharacterSwitchCore
         private void TickWaitingForTargetRegionGate()
         {
             var nativeInProgress = NativeBridge.IsPlayerSwitchInProgress();
-            var state = NativeBridge.GetPlayerSwitchState();
+            var switchState = NativeBridge.GetPlayerSwitchState();
             var readyForDescent = NativeBridge.IsSwitchReadyForDescent();
             var skippingDescent = NativeBridge.IsSwitchSkippingDescent();
             float cameraSourceDistance;
             float cameraTargetDistance;
             var cameraNearTargetRegion = IsSwitchCameraNearTargetRegion(out cameraSourceDistance, out cameraTargetDistance);
-            var stateGateReached = IsTargetRegionSwitchState(state);
+            var stateGateReached = IsTargetRegionSwitchState(switchState);
 
             // This flag is set only in TickWaitingForSwitchProgress before entering this state, so
             // the check is a guard against reaching the gate without native progress having
@@ -522,7 +522,7 @@ namespace CharacterSwitchCore
             // directly.
             if (!nativeInProgress)
             {
-                if (TryFinalizeEarlyNativeSwitchEnd(state, cameraSourceDistance, cameraTargetDistance))
+                if (TryFinalizeEarlyNativeSwitchEnd(switchState, cameraSourceDistance, cameraTargetDistance))
                 {
                     return;
                 }
@@ -534,17 +534,17 @@ namespace CharacterSwitchCore
             // Logs only when the switch state or the camera gate result changes, so an unchanged
             // per-tick wait does not flood the trace. It relies on the int.MinValue and false
             // sentinels that are reset per request.
-            if (state != _lastObservedSwitchState || cameraNearTargetRegion != _lastCameraGateValue)
+            if (switchState != _lastObservedSwitchState || cameraNearTargetRegion != _lastCameraGateValue)
             {
                 CoreTrace("Waiting for target-region gate. " +
-                          "switchState=" + state +
+                          "switchState=" + switchState +
                           ", stateGate=" + stateGateReached +
                           ", cameraNearTargetRegion=" + cameraNearTargetRegion +
                           ", cameraSourceDistance=" + cameraSourceDistance.ToString("0.00") +
                           ", cameraTargetDistance=" + cameraTargetDistance.ToString("0.00") +
                           ", readyForDescent=" + readyForDescent +
                           ", skippingDescent=" + skippingDescent + ".");
-                _lastObservedSwitchState = state;
+                _lastObservedSwitchState = switchState;
                 _lastCameraGateValue = cameraNearTargetRegion;
             }
 
@@ -554,7 +554,7 @@ namespace CharacterSwitchCore
             if (stateGateReached || cameraNearTargetRegion)
             {
                 CoreInfo("Target-region gate reached. " +
-                         "switchState=" + state +
+                         "switchState=" + switchState +
                          ", stateGate=" + stateGateReached +
                          ", cameraNearTargetRegion=" + cameraNearTargetRegion +
                          ", cameraSourceDistance=" + cameraSourceDistance.ToString("0.00") +
