@@ -1,7 +1,6 @@
 using System;
 using GTA;
 using GTA.Math;
-using GTA.Native;
 using PrivaZa;
 
 namespace CharacterSwitchCore
