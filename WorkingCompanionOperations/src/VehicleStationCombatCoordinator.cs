@@ -177,9 +177,9 @@ namespace WorkingCompanionOperations
             // rotation below; ammo/reload remains the hard limit.
             if (IsMissileContinuousSource(source))
             {
-                for (int mi = 0; mi < weapons.Count; mi++)
+                for (int missileOffset = 0; missileOffset < weapons.Count; missileOffset++)
                 {
-                    int missileIndex = (rotationIndex + mi) % weapons.Count;
+                    int missileIndex = (rotationIndex + missileOffset) % weapons.Count;
                     MountedWeaponDefinition missileWeapon = weapons[missileIndex];
                     if (!IsMissileLikeWeapon(missileWeapon)) continue;
 
@@ -509,10 +509,10 @@ namespace WorkingCompanionOperations
 
         private static int ResolveMissileContinuousInterval(MountedWeaponDefinition weapon, int fallback)
         {
-            int native = ResolveWeaponInterval(weapon, fallback, true);
+            int weaponInterval = ResolveWeaponInterval(weapon, fallback, true);
             // Missile continuous fire is never faster than 120 ms even when the weapon's own
             // interval is 30 ms.
-            return Math.Max(120, native);
+            return Math.Max(120, weaponInterval);
         }
 
         private static bool IsStrictRotationSource(string source)
