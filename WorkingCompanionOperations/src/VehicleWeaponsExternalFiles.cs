@@ -450,8 +450,7 @@ namespace WorkingCompanionOperations
             }
             if (obj is double)
             {
-                double d = (double)obj;
-                return (int)d;
+                return (int)(double)obj;
             }
             if (obj is int)
             {
@@ -474,8 +473,7 @@ namespace WorkingCompanionOperations
             }
             if (obj is double)
             {
-                double d = (double)obj;
-                return (float)d;
+                return (float)(double)obj;
             }
             if (obj is float)
             {
