@@ -25,8 +25,7 @@ namespace ParseModifier
 
             ParseModifierLogger.Log("Load: root = " + root + " | module = " + module.ModuleId);
 
-            object current = module.CreateDefaultConfig();
-            object effective = module.NormalizeConfig(current);
+            object effective = module.NormalizeConfig(module.CreateDefaultConfig());
 
             // The first layout pass writes the normalized defaults as the primary file if it is
             // absent, so LoadPrimary then reads that file back.
