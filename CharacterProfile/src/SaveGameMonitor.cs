@@ -153,7 +153,7 @@ namespace CharacterProfile
 
         private static IEnumerable<string> ResolveProfilesRoots()
         {
-            var docs = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
+            var docs = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
             // Both editions' roots are returned; Start skips any that do not exist.
             yield return Path.Combine(docs, "Rockstar Games", "GTA V", "Profiles");
             yield return Path.Combine(docs, "Rockstar Games", "GTAV Enhanced", "Profiles");
