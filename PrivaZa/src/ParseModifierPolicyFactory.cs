@@ -1,6 +1,6 @@
 namespace PrivaZa
 {
-    // Shared bootstrap and lightweight helper types for SolmetixStandard-based script mods.
+    // Shared policy presets for SolmetixStandard-based script mods.
     public static class ParseModifierPolicyFactory
     {
         /// <summary>
