@@ -316,7 +316,7 @@ namespace WorkingCharacterSwitch
             // dedup over the same slot found again below.
             if (liveIsOrigin)
             {
-                AddStatusSubject(subjects, keys, 0, "origin", string.IsNullOrWhiteSpace(_origin.ModelName) ? "player_zero" : _origin.ModelName, livePlayer, true);
+                AddStatusSubject(subjects, keys, IdentitySlots.Origin, "origin", string.IsNullOrWhiteSpace(_origin.ModelName) ? "player_zero" : _origin.ModelName, livePlayer, true);
             }
             else if (IdentitySlots.IsProfile(liveProfileSlot))
             {
@@ -327,7 +327,7 @@ namespace WorkingCharacterSwitch
             // The origin ped is listed separately only when it is not the live player.
             if (NativeBridge.Exists(originPed) && originPed.Handle != liveHandle)
             {
-                AddStatusSubject(subjects, keys, 0, "origin", string.IsNullOrWhiteSpace(_origin.ModelName) ? "player_zero" : _origin.ModelName, originPed, false);
+                AddStatusSubject(subjects, keys, IdentitySlots.Origin, "origin", string.IsNullOrWhiteSpace(_origin.ModelName) ? "player_zero" : _origin.ModelName, originPed, false);
             }
 
             for (int slot = IdentitySlots.FirstProfile; slot <= IdentitySlots.LastProfile; slot++)
@@ -441,7 +441,7 @@ namespace WorkingCharacterSwitch
 
         private int GetRuntimeHandleForSlot(int slot)
         {
-            if (slot == 0) return _origin.PedHandle;
+            if (slot == IdentitySlots.Origin) return _origin.PedHandle;
             if (IdentitySlots.IsProfile(slot)) return _runtime[slot - 1].PedHandle;
             return 0;
         }
@@ -449,7 +449,7 @@ namespace WorkingCharacterSwitch
         private void ClearRuntimeHandle(CharacterStatusSnapshot snapshot)
         {
             if (snapshot == null) return;
-            if (snapshot.Slot == 0)
+            if (snapshot.Slot == IdentitySlots.Origin)
             {
                 if (_origin.PedHandle == snapshot.PedHandle) _origin.PedHandle = 0;
                 return;
@@ -508,15 +508,15 @@ namespace WorkingCharacterSwitch
         private CharacterStatusSnapshot BuildCurrentDeadSnapshotForSlot(int slot, Ped livePlayer)
         {
             int liveHandle = NativeBridge.Exists(livePlayer) ? livePlayer.Handle : 0;
-            Ped ped = slot == 0 ? NativeBridge.ResolvePed(_origin.PedHandle) :
+            Ped ped = slot == IdentitySlots.Origin ? NativeBridge.ResolvePed(_origin.PedHandle) :
                 IdentitySlots.IsProfile(slot) ? NativeBridge.ResolvePed(_runtime[slot - 1].PedHandle) : null;
             if (!NativeBridge.Exists(ped) || NativeBridge.IsAlivePed(ped)) return null;
 
             Entity source = NativeBridge.GetPedSourceOfDeath(ped);
             return new CharacterStatusSnapshot
             {
-                Key = slot == 0 ? "origin" : "slot:" + slot,
-                DisplayName = slot == 0 ? (string.IsNullOrWhiteSpace(_origin.ModelName) ? "player_zero" : _origin.ModelName) : GetProfileDisplayName(slot),
+                Key = slot == IdentitySlots.Origin ? "origin" : "slot:" + slot,
+                DisplayName = slot == IdentitySlots.Origin ? (string.IsNullOrWhiteSpace(_origin.ModelName) ? "player_zero" : _origin.ModelName) : GetProfileDisplayName(slot),
                 Slot = slot,
                 PedHandle = ped.Handle,
                 IsPlayerControlled = liveHandle != 0 && ped.Handle == liveHandle,
@@ -597,7 +597,7 @@ namespace WorkingCharacterSwitch
 
         public List<Vector3> CollectOccupiedPositions(int excludingSlot)
         {
-            Ped excluded = excludingSlot == 0 ? NativeBridge.ResolvePed(_origin.PedHandle) : GetProfilePed(excludingSlot);
+            Ped excluded = excludingSlot == IdentitySlots.Origin ? NativeBridge.ResolvePed(_origin.PedHandle) : GetProfilePed(excludingSlot);
             return CollectOccupiedPositions(excluded);
         }
 
@@ -1712,7 +1712,7 @@ namespace WorkingCharacterSwitch
                 NativeBridge.DeleteEntity(ped);
                 _spawnedPedHandles.Remove(ped.Handle);
                 _origin.PedHandle = 0;
-                _deadSnapshotsBySlot.Remove(0);
+                _deadSnapshotsBySlot.Remove(IdentitySlots.Origin);
                 _kernel.Debug.Info("Deleted dead origin ped before respawn after explicit use. handle=" + ped.Handle + ".");
             }
             else if (hadExistingOriginPed && ped.Handle == currentHandle && deadExistingOriginPed)
@@ -1741,7 +1741,7 @@ namespace WorkingCharacterSwitch
 
             _origin.PedHandle = originPed.Handle;
             _origin.ModelHash = NativeBridge.GetEntityModelHash(originPed);
-            _deadSnapshotsBySlot.Remove(0);
+            _deadSnapshotsBySlot.Remove(IdentitySlots.Origin);
             return originPed;
         }
 
@@ -1804,7 +1804,7 @@ namespace WorkingCharacterSwitch
         {
             if (!NativeBridge.IsValid(livePlayer)) return false;
             if (!IdentitySlots.IsValid(targetSlot)) return false;
-            if (targetSlot == 0 && liveIsOrigin)
+            if (targetSlot == IdentitySlots.Origin && liveIsOrigin)
             {
                 if (notify) _kernel.NotifyRaw("Can't teleport origin to self.");
                 return false;
@@ -1813,10 +1813,10 @@ namespace WorkingCharacterSwitch
             // Dead corpses are cleared before the Ensure* calls, so those calls respawn the
             // character instead of returning the corpse.
             PrepareIdentityForExplicitUse(targetSlot, livePlayer, "teleport request cleanup");
-            Ped targetPed = targetSlot == 0 ? EnsureOriginReady(livePlayer, false) : EnsureProfileReady(targetSlot, null, false);
+            Ped targetPed = targetSlot == IdentitySlots.Origin ? EnsureOriginReady(livePlayer, false) : EnsureProfileReady(targetSlot, null, false);
             if (!NativeBridge.IsValid(targetPed))
             {
-                if (notify) _kernel.NotifyRaw(targetSlot == 0 ? "Original ped unavailable." : "Profile slot " + targetSlot + " unavailable.");
+                if (notify) _kernel.NotifyRaw(targetSlot == IdentitySlots.Origin ? "Original ped unavailable." : "Profile slot " + targetSlot + " unavailable.");
                 return false;
             }
 
@@ -1831,7 +1831,7 @@ namespace WorkingCharacterSwitch
 
             if (notify)
             {
-                _kernel.NotifyRaw(targetSlot == 0 ? ("Teleported original to active slot " + activeSlot + ".") : ("Teleported " + (GetProfile(targetSlot) == null ? ("slot " + targetSlot) : GetProfile(targetSlot).Manifest.PedModel) + " to active player."));
+                _kernel.NotifyRaw(targetSlot == IdentitySlots.Origin ? ("Teleported original to active slot " + activeSlot + ".") : ("Teleported " + (GetProfile(targetSlot) == null ? ("slot " + targetSlot) : GetProfile(targetSlot).Manifest.PedModel) + " to active player."));
             }
             // The logged distance is a fixed 5 m, not the actual distance from the player.
             _kernel.Debug.Info("Teleport near active player completed for slot " + targetSlot + ": distance=" + 5f.ToString("0.00") + "m, x=" + pos.X.ToString("0.00") + ", y=" + pos.Y.ToString("0.00") + ", z=" + pos.Z.ToString("0.00") + ".");
@@ -1926,7 +1926,7 @@ namespace WorkingCharacterSwitch
         public void MarkPlayerAppliedAs(int slot, Ped livePlayer)
         {
             if (!NativeBridge.IsValid(livePlayer)) return;
-            if (slot == 0)
+            if (slot == IdentitySlots.Origin)
             {
                 _origin.PedHandle = livePlayer.Handle;
                 _origin.ModelHash = NativeBridge.GetEntityModelHash(livePlayer);

@@ -90,7 +90,7 @@ namespace WorkingCharacterSwitch
                 // accept profile slots.
                 if (key == Keys.D0 || key == Keys.NumPad0)
                 {
-                    _pendingForcedRegroupTargetSlot = 0;
+                    _pendingForcedRegroupTargetSlot = IdentitySlots.Origin;
                     _pendingForcedRegroupSource = "keyboard";
                 }
             }
@@ -99,7 +99,7 @@ namespace WorkingCharacterSwitch
             {
                 if (key == Keys.D0 || key == Keys.NumPad0)
                 {
-                    _pendingVehicleTeleportSlot = 0;
+                    _pendingVehicleTeleportSlot = IdentitySlots.Origin;
                     _pendingVehicleTeleportSource = "keyboard";
                 }
             }

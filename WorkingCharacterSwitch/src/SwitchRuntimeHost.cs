@@ -79,7 +79,7 @@ namespace WorkingCharacterSwitch
             // prepared for explicit use. Slot 0 is the origin character and any other slot is a
             // profile.
             _data.PrepareIdentityForExplicitUse(pendingSlot, currentPlayer, "switch request cleanup");
-            return pendingSlot == 0
+            return pendingSlot == IdentitySlots.Origin
                 ? _data.EnsureOriginReady(currentPlayer, false)
                 : _data.EnsureProfileReady(pendingSlot, null, false);
         }

@@ -144,7 +144,7 @@ namespace WorkingCharacterSwitch
                     // Slot 0 is the origin character, readied only while it is not the player (else
                     // a second copy would spawn); slots that are neither 0 nor a profile slot skip
                     // preparation and go straight to the companion call.
-                    if (vehicleTeleportSlot == 0 && !_switchScene.LiveIdentityIsOrigin)
+                    if (vehicleTeleportSlot == IdentitySlots.Origin && !_switchScene.LiveIdentityIsOrigin)
                         _data.EnsureOriginReady(livePlayer, false);
                     else if (IdentitySlots.IsProfile(vehicleTeleportSlot))
                     {
@@ -245,7 +245,7 @@ namespace WorkingCharacterSwitch
             {
                 // Only the origin needs readying here, and only while it is not the player (else a
                 // second copy would spawn); profile slots are passed as they are.
-                if (regroupSlot == 0 && !_switchScene.LiveIdentityIsOrigin)
+                if (regroupSlot == IdentitySlots.Origin && !_switchScene.LiveIdentityIsOrigin)
                     _data.EnsureOriginReady(livePlayer, false);
 
                 var regroupContext = CompanionRuntimeSnapshotBuilder.Build(
