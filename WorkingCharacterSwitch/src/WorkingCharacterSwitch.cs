@@ -410,7 +410,7 @@ namespace WorkingCharacterSwitch
         public RuntimeLayoutConfig Layout { get; set; }
 
         public WorkingCharacterSwitchConfigDocument()
-            : base("WorkingCharacterSwitchConfig", default(ConfigDataMethod), 1)
+            : base("WorkingCharacterSwitchConfig", ConfigDataMethod.Replace, 1)
         {
             UseNotifications = true;
             SwapModifierKey = "T";
