@@ -170,42 +170,42 @@ namespace WorkingCharacterSwitch
 
         internal void ApplyConfig(WorkingCharacterSwitchConfigDocument config)
         {
-            WorkingCharacterSwitchConfigDocument row = config ?? new WorkingCharacterSwitchConfigDocument();
+            WorkingCharacterSwitchConfigDocument document = config ?? new WorkingCharacterSwitchConfigDocument();
 
-            UseNotifications = row.UseNotifications;
-            SwapModifierKey = ParseKey(row.SwapModifierKey, Keys.T);
-            TeleportModifierKey = ParseKey(row.TeleportModifierKey, Keys.U);
-            SlotKeys = ParseSlotKeys(row.SlotKeys);
+            UseNotifications = document.UseNotifications;
+            SwapModifierKey = ParseKey(document.SwapModifierKey, Keys.T);
+            TeleportModifierKey = ParseKey(document.TeleportModifierKey, Keys.U);
+            SlotKeys = ParseSlotKeys(document.SlotKeys);
 
-            // A config row whose struct equals its default value is treated as absent and replaced
-            // by the constructor that fills defaults, so a section that was deliberately set to
-            // all-zero values also falls back to defaults.
-            Controller = row.Controller.Equals(default(ControllerConfig))
+            // A config section whose struct equals its default value is treated as absent and
+            // replaced by the constructor that fills defaults, so a section that was deliberately
+            // set to all-zero values also falls back to defaults.
+            Controller = document.Controller.Equals(default(ControllerConfig))
                 ? new ControllerConfig(true)
-                : row.Controller;
+                : document.Controller;
             // The controller is enabled for any mode except "Off", compared case-insensitively, so
             // an empty or unknown mode counts as enabled.
             ControllerEnabled = !string.Equals(Controller.Mode, "Off", StringComparison.OrdinalIgnoreCase);
 
-            Switch = row.Switch.Equals(default(SwitchConfig))
+            Switch = document.Switch.Equals(default(SwitchConfig))
                 ? new SwitchConfig(true)
-                : row.Switch;
+                : document.Switch;
 
-            DebugConfig = row.Debug.Equals(default(DebugConfig))
+            DebugConfig = document.Debug.Equals(default(DebugConfig))
                 ? new DebugConfig(true)
-                : row.Debug;
+                : document.Debug;
 
-            Startup = row.Startup.Equals(default(StartupRuntimeConfig))
+            Startup = document.Startup.Equals(default(StartupRuntimeConfig))
                 ? new StartupRuntimeConfig(true)
-                : row.Startup;
+                : document.Startup;
 
-            Seating = row.Seating.Equals(default(SeatingConfig))
+            Seating = document.Seating.Equals(default(SeatingConfig))
                 ? new SeatingConfig(true)
-                : row.Seating;
+                : document.Seating;
 
-            Layout = row.Layout.Equals(default(RuntimeLayoutConfig))
+            Layout = document.Layout.Equals(default(RuntimeLayoutConfig))
                 ? new RuntimeLayoutConfig(true)
-                : row.Layout;
+                : document.Layout;
         }
 
         public string GetCharacterProfileRootPath()
