@@ -206,10 +206,10 @@ namespace WorkingCharacterSwitch
                     int start = _random.Next(ringCount);
                     for (int offset = 0; offset < ringCount; offset++)
                     {
-                        int ring = (start + offset) % ringCount;
+                        int ringSlot = (start + offset) % ringCount;
                         // Example: ringCount 12 steps by 30 degrees; slot 3 is at 90 degrees,
                         // straight along +Y.
-                        double angle = (Math.PI * 2.0) * ring / ringCount;
+                        double angle = (Math.PI * 2.0) * ringSlot / ringCount;
                         var candidate = new Vector3(
                             desired.X + (float)Math.Cos(angle) * radius,
                             desired.Y + (float)Math.Sin(angle) * radius,
