@@ -27,7 +27,7 @@ namespace WorkingCharacterSwitch
         /// Keys compare case-insensitively, which matches the key set built in
         /// DetectExternalDeletes.
         /// </summary>
-        private readonly Dictionary<string, LastObservedIdentity> _lastObservedByKey = new Dictionary<string, LastObservedIdentity>(System.StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, LastObservedIdentity> _lastObservedByKey = new Dictionary<string, LastObservedIdentity>(StringComparer.OrdinalIgnoreCase);
 
         public IdentityRuntimeMonitor(ModKernel kernel, GameDataStore data, WeaponStorageRuntime weaponStorage, WorkingCompanionOperations.ICompanionOperationsRuntime companion)
         {

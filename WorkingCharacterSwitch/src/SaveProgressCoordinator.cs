@@ -10,7 +10,7 @@ namespace WorkingCharacterSwitch
     /// Bridges save-game change events to profile progress. It is disposable because it owns the
     /// monitor started in its constructor.
     /// </summary>
-    public sealed class SaveProgressCoordinator : System.IDisposable
+    public sealed class SaveProgressCoordinator : IDisposable
     {
         private readonly ModKernel _kernel;
         private readonly GameDataStore _data;
