@@ -1338,7 +1338,7 @@ namespace WorkingCharacterSwitch
             _runtime[slot - 1].PedHandle = ped.Handle;
             _runtime[slot - 1].LastSpawn = location;
             // Fresh spawns are flagged so the weapon loadout is applied once;
-            // ConsumeProfileWeaponLoadoutPendingApply clears the flag.
+            // ClearProfileWeaponLoadoutPendingApply clears the flag once it is applied.
             _runtime[slot - 1].WeaponLoadoutPendingApply = true;
             _deadSnapshotsBySlot.Remove(slot);
             _kernel.AddKnownModelName(profile.Manifest.PedModel);
