@@ -62,7 +62,7 @@ namespace WorkingCharacterSwitch
             }
 
             // The switch scene may swap the player ped during its tick, so every later step uses a
-            // freshly read ped rather than player.
+            // freshly read ped rather than the one read above.
             _switchScene.Tick(player);
 
             Ped livePlayer = Game.Player?.Character;
